@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace ZALLARIA.Shared.Models
@@ -19,6 +20,9 @@ namespace ZALLARIA.Shared.Models
         [JsonProperty("error")]
         public string Error { get; set; }
 
+        [JsonProperty("retryable")]
+        public bool Retryable { get; set; }
+
         /// <summary>
         /// Success always marks the plugin as connected and leaves Error null.
         /// </summary>
@@ -31,10 +35,38 @@ namespace ZALLARIA.Shared.Models
         /// Connected defaults to true, so callers must pass false explicitly to report a lost
         /// connection.
         /// </summary>
-        public static BridgeResponse Failure(string error, bool connected = true)
+        public static BridgeResponse Failure(string error, bool connected = true, bool retryable = false)
         {
-            return new BridgeResponse { Error = error, Connected = connected };
+            return new BridgeResponse { Error = error, Connected = connected, Retryable = retryable };
         }
+    }
+
+    /// <summary>
+    /// Body a plugin's POST /execute takes: the action and its parameters.
+    /// </summary>
+    public class ExecuteRequest
+    {
+        [JsonProperty("action")]
+        public string Action { get; set; }
+
+        [JsonProperty("parameters")]
+        public Dictionary<string, object> Parameters { get; set; }
+    }
+
+    /// <summary>
+    /// Body of the Bridge's POST /bridge/execute: the target plugin ("revit" or "navisworks"),
+    /// the action and its parameters.
+    /// </summary>
+    public class BridgeRequest
+    {
+        [JsonProperty("target")]
+        public string Target { get; set; }
+
+        [JsonProperty("action")]
+        public string Action { get; set; }
+
+        [JsonProperty("parameters")]
+        public Dictionary<string, object> Parameters { get; set; }
     }
 
     /// <summary>

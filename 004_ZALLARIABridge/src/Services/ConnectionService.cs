@@ -1,3 +1,5 @@
+using ZALLARIA.Shared;
+
 namespace ZALLARIA.Bridge.Services;
 
 /// <summary>

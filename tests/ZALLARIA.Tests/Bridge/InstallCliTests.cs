@@ -1,0 +1,75 @@
+using Xunit;
+
+namespace ZALLARIA.Tests.Bridge;
+
+/// <summary>
+/// Program.TryHandleInstallCli, the silent install, with the folders it probes in a temporary
+/// folder: AppData follows XDG_CONFIG_HOME here, and Program Files, an empty path on Linux, leaves
+/// the Autodesk folders under it relative to the working directory.
+/// </summary>
+public sealed class InstallCliTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("zallaria-install").FullName;
+    private readonly string _cwd = Environment.CurrentDirectory;
+    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public InstallCliTests()
+    {
+        Environment.CurrentDirectory = _root;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_root, "appdata")).FullName);
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _cwd;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
+        Directory.Delete(_root, true);
+    }
+
+    private (bool handled, int exitCode, string log) Run(params string[] args)
+    {
+        var log = Path.Combine(_root, "install.log");
+        var call = new object?[] { args.Append("--log=" + log).ToArray(), null };
+        var handled = (bool)BridgeApi.Invoke("TryHandleInstallCli", call)!;
+        return (handled, (int)call[1]!, File.Exists(log) ? File.ReadAllText(log) : "");
+    }
+
+    [Fact]
+    public void Without_an_install_flag_the_tray_starts()
+    {
+        Assert.False(Run("--background").handled);
+    }
+
+    [Theory]
+    [InlineData("--install-revit", 2, "Revit: No Revit installations found.")]
+    [InlineData("--install-navisworks", 2, "Navisworks: No Navisworks installations found.")]
+    [InlineData("--register-autostart", 0, "Autostart: registered.")]
+    public void Each_step_logs_its_result_and_a_missing_host_exits_with_2(string flag, int exitCode, string line)
+    {
+        var (handled, code, log) = Run(flag);
+        Assert.True(handled);
+        Assert.Equal(exitCode, code);
+        Assert.StartsWith(line, log);
+    }
+
+    [Fact]
+    public void Installed_hosts_get_the_addin_manifest_and_the_plugin_folder()
+    {
+        Directory.CreateDirectory(Path.Combine("Autodesk", "Revit 2025"));
+        Directory.CreateDirectory(Path.Combine("Autodesk", "Navisworks Manage 2025"));
+
+        var (_, code, log) = Run("--install-revit", "--install-navisworks", "--register-autostart");
+
+        Assert.Equal(0, code);
+        Assert.Equal(new[]
+        {
+            "Revit: ZALLARIA Revit plugin installed for 1 version(s).",
+            "Navisworks: ZALLARIA Navisworks plugin installed for 1 version(s): 2025.",
+            "Autostart: registered."
+        }, log.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        var manifest = File.ReadAllText(Path.Combine(_root, "appdata", "Autodesk", "Revit", "Addins", "2025", "ZALLARIAPlugin.addin"));
+        Assert.Contains("ZALLARIA.RevitPlugin.dll</Assembly>", manifest);
+        Assert.Contains("<FullClassName>ZALLARIA.RevitPlugin.ZALLARIAApplication</FullClassName>", manifest);
+        Assert.True(Directory.Exists(Path.Combine("Autodesk", "Navisworks Manage 2025", "Plugins", "ZALLARIA.NavisworksPlugin")));
+    }
+}
