@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using Color = System.Drawing.Color; // the Navisworks API names a Color too
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
