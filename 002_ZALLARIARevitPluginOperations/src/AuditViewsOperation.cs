@@ -60,7 +60,7 @@ public class AuditViewsOperation : IRevitOperation
         {
             views,
             total = views.Count,
-            templated = views.Count(v => !v.has_template),
+            templated = views.Count(v => v.has_template),
             unplaced = views.Count(v => !v.on_sheet)
         };
     }

@@ -19,8 +19,8 @@ namespace ZALLARIA.RevitPlugin.Operations
                 {
                     id = e.Id.IdStr(),
                     category = e.Category?.Name ?? "Unknown",
-                    type_name = (e as FamilyInstance)?.Symbol?.FamilyName ?? "",
-                    family = doc.GetElement(e.GetTypeId())?.Name ?? "",
+                    type_name = doc.GetElement(e.GetTypeId())?.Name ?? "",
+                    family = (e as FamilyInstance)?.Symbol?.FamilyName ?? "",
                     name = e.Name,
                 }).ToList();
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZALLARIA.Shared.Contracts;
 
 namespace ZALLARIA.RevitPlugin.Operations
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZALLARIA.Shared.Contracts;
 
 namespace ZALLARIA.RevitPlugin.Operations
 {
@@ -16,7 +15,7 @@ namespace ZALLARIA.RevitPlugin.Operations
         /// case-sensitively, so "Get_Levels" does not route. The initializer adds each entry with
         /// Add, so a repeated key throws when the type initializes and makes every route fail.
         /// Singular and plural names such as "create_level" and "create_levels" are separate keys
-        /// that route to different classes.
+        /// that route to the same class, which takes a single item or a list.
         /// </summary>
         private static readonly Dictionary<string, IRevitOperation> _operations = new Dictionary<string, IRevitOperation>
         {
@@ -60,14 +59,14 @@ namespace ZALLARIA.RevitPlugin.Operations
             // Write Operations
             {"update_parameters", new UpdateParametersOperation()},
             {"create_line_based_element", new CreateLineBasedElementOperation()},
-            {"create_point_based_element", new CreatePointBasedElementOperation()},
-            {"create_surface_based_element", new CreateSurfaceBasedElementOperation()},
-            {"create_room", new CreateRoomOperation()},
-            {"create_level", new CreateLevelOperation()},
-            {"create_grid", new CreateGridOperation()},
-            {"delete_element", new DeleteElementOperation()},
+            {"create_point_based_element", new PlaceFamilyOperation()},
+            {"create_surface_based_element", new CreateFloorOperation()},
+            {"create_room", new CreateRoomsOperation()},
+            {"create_level", new CreateLevelsOperation()},
+            {"create_grid", new CreateGridsOperation()},
+            {"delete_element", new DeleteElementsOperation()},
             {"operate_element", new OperateElementOperation()},
-            {"color_elements", new ColorElementsOperation()},
+            {"color_elements", new OverrideGraphicsOperation()},
             {"tag_all_walls", new TagAllWallsOperation()},
             {"tag_all_rooms", new TagAllRoomsOperation()},
             {"send_code_to_revit", new SendCodeToRevitOperation()},

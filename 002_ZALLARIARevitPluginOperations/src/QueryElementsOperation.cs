@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZALLARIA.Shared.Contracts;
 using ZALLARIA.Shared.Helpers;
 
 namespace ZALLARIA.RevitPlugin.Operations

@@ -26,7 +26,7 @@ namespace ZALLARIA.RevitPlugin.Operations
         /// evaluated element. A name missing on some elements but found on others counts as
         /// resolved.
         /// </summary>
-        public object? BuildDiagnostics(Document doc, IEnumerable<Element>? fallbackPool)
+        public object? BuildDiagnostics(Document doc, IEnumerable<Element>? fallbackPool = null)
         {
             var missingParams = UnresolvedParameters.Except(ResolvedParameters).ToList();
             if (missingParams.Count == 0 && MissingIds.Count == 0) return null;
@@ -266,7 +266,7 @@ namespace ZALLARIA.RevitPlugin.Operations
         }
 
         /// <summary>Standard serialized shape used across read tools.</summary>
-        public static Dictionary<string, object> Serialize(Element e, Document doc, bool includeParams)
+        public static Dictionary<string, object> Serialize(Element e, Document doc, bool includeParams = false)
         {
             // Every key is always present; absent values become "" or "Unknown" instead of null.
             var dict = new Dictionary<string, object>

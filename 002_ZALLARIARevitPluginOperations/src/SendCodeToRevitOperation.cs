@@ -55,4 +55,12 @@ namespace ZALLARIA.RevitPlugin.Operations
             }
         }
     }
+
+    /// <summary>Globals a snippet sees: the running application, its active UI document and document.</summary>
+    public class RevitScriptGlobals
+    {
+        public UIApplication UIApp { get; set; }
+        public UIDocument UIDoc { get; set; }
+        public Autodesk.Revit.DB.Document Doc { get; set; }
+    }
 }

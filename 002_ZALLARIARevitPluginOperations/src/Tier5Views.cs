@@ -158,7 +158,7 @@ public class DuplicateViewsOperation : IRevitOperation
 
         var names = ParameterHelpers.GetStringList(parameters, "views");
         // Unresolved names are dropped silently; a view listed twice is duplicated twice.
-        var views = names.Select(v => Tier2.ResolveView(doc, v, throwOnMissing: false)).Where(v => v != null).ToList();
+        var views = names.Select(v => Tier2.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList();
         if (views.Count == 0) return new { Error = "Provide 'views' (names or ids) to duplicate." };
 
         var created = new List<object>();
@@ -257,7 +257,7 @@ public class ApplyViewTemplateOperation : IRevitOperation
         // Explicit 'views' take precedence over 'view_type'. Unresolved names are dropped, and if
         // none resolve the list is empty with no fallback to the filter.
         if (names.Count > 0)
-            return names.Select(v => Tier2.ResolveView(doc, v, throwOnMissing: false)).Where(v => v != null).ToList()!;
+            return names.Select(v => Tier2.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList()!;
 
         string? viewType = ParameterHelpers.GetString(parameters, "view_type");
         var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).ToList();

@@ -20,7 +20,7 @@ public static class Units
     // ---- length ----
 
     /// <summary>A length (mm by default) → Revit internal feet.</summary>
-    public static double LengthToInternal(double value, string unit)
+    public static double LengthToInternal(double value, string unit = "mm")
         => Normalize(unit) switch
         {
             "ft" or "feet" or "foot" => value,

@@ -150,19 +150,24 @@ namespace ZALLARIA.RevitPlugin
 
             try
             {
-                var asm = Assembly.GetExecutingAssembly();
-                using var stream = asm.GetManifestResourceStream("ZALLARIA.RevitPlugin.Resources.zallaria-icon.png");
-                if (stream != null)
-                {
-                    var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                    var icon = decoder.Frames[0];
-                    buttonData.LargeImage = icon;
-                    buttonData.Image = icon;
-                }
+                LoadRibbonIcon(buttonData);
             }
             catch { }
 
             panel.AddItem(buttonData);
+        }
+
+        private static void LoadRibbonIcon(PushButtonData buttonData)
+        {
+            var asm = Assembly.GetExecutingAssembly();
+            using var stream = asm.GetManifestResourceStream("ZALLARIA.RevitPlugin.Resources.zallaria-icon.png");
+            if (stream != null)
+            {
+                var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                var icon = decoder.Frames[0];
+                buttonData.LargeImage = icon;
+                buttonData.Image = icon;
+            }
         }
 
         private async Task RegisterWithBridge()
@@ -175,7 +180,7 @@ namespace ZALLARIA.RevitPlugin
                     client.Timeout = TimeSpan.FromSeconds(5);
                     var payload = new
                     {
-                        tool = "revit",
+                        name = "revit",
                         port = _server.Port,
                         version = GetRevitVersionYear(),
                         plugin_version = "1.0.0"

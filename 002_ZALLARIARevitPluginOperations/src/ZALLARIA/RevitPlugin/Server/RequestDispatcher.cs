@@ -25,7 +25,8 @@ namespace ZALLARIA.RevitPlugin.Server
             var pending = new PendingOperation(request);
             _queue.Enqueue(pending);
             var raise = _externalEvent.Raise();
-            if (raise != ExternalEventRequest.Accepted)
+            // Pending: an earlier raise has not run yet; that run empties the queue, this request included.
+            if (raise != ExternalEventRequest.Accepted && raise != ExternalEventRequest.Pending)
             {
                 throw new InvalidOperationException(
                     "Revit is busy and could not accept the request. Please try again in a moment.");
