@@ -9,26 +9,13 @@ namespace ZALLARIA.Tests.Bridge;
 /// </summary>
 public sealed class InstallCliTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("zallaria-install").FullName;
-    private readonly string _cwd = Environment.CurrentDirectory;
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly HostFolders _folders = new();
 
-    public InstallCliTests()
-    {
-        Environment.CurrentDirectory = _root;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_root, "appdata")).FullName);
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = _cwd;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
-        Directory.Delete(_root, true);
-    }
+    public void Dispose() => _folders.Dispose();
 
     private (bool handled, int exitCode, string log) Run(params string[] args)
     {
-        var log = Path.Combine(_root, "install.log");
+        var log = Path.Combine(_folders.Root, "install.log");
         var call = new object?[] { args.Append("--log=" + log).ToArray(), null };
         var handled = (bool)BridgeApi.Invoke("TryHandleInstallCli", call)!;
         return (handled, (int)call[1]!, File.Exists(log) ? File.ReadAllText(log) : "");
@@ -67,9 +54,33 @@ public sealed class InstallCliTests : IDisposable
             "Navisworks: ZALLARIA Navisworks plugin installed for 1 version(s): 2025.",
             "Autostart: registered."
         }, log.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
-        var manifest = File.ReadAllText(Path.Combine(_root, "appdata", "Autodesk", "Revit", "Addins", "2025", "ZALLARIAPlugin.addin"));
+        var manifest = File.ReadAllText(Path.Combine(_folders.Root, "appdata", "Autodesk", "Revit", "Addins", "2025", "ZALLARIAPlugin.addin"));
         Assert.Contains("ZALLARIA.RevitPlugin.dll</Assembly>", manifest);
         Assert.Contains("<FullClassName>ZALLARIA.RevitPlugin.ZALLARIAApplication</FullClassName>", manifest);
         Assert.True(Directory.Exists(Path.Combine("Autodesk", "Navisworks Manage 2025", "Plugins", "ZALLARIA.NavisworksPlugin")));
+    }
+}
+
+/// <summary>
+/// A temporary folder standing in for the machine's Program Files (the working directory) and
+/// AppData (XDG_CONFIG_HOME); both are put back on Dispose.
+/// </summary>
+public sealed class HostFolders : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("zallaria-host").FullName;
+    private readonly string _cwd = Environment.CurrentDirectory;
+    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public HostFolders()
+    {
+        Environment.CurrentDirectory = Root;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _cwd;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
+        Directory.Delete(Root, true);
     }
 }

@@ -196,24 +196,18 @@ public class ServiceTests
 /// </summary>
 public sealed class AutodeskDetectionTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("zallaria-detect").FullName;
-    private readonly string _cwd = Environment.CurrentDirectory;
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly HostFolders _folders = new();
     private readonly string _plugins = Path.Combine(Path.GetDirectoryName(typeof(PluginRegistry).Assembly.Location)!, "plugins");
     private readonly bool _hadPlugins;
 
     public AutodeskDetectionTests()
     {
         _hadPlugins = Directory.Exists(_plugins);
-        Environment.CurrentDirectory = _root;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_root, "appdata")).FullName);
     }
 
     public void Dispose()
     {
-        Environment.CurrentDirectory = _cwd;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
-        Directory.Delete(_root, true);
+        _folders.Dispose();
         if (!_hadPlugins && Directory.Exists(_plugins)) Directory.Delete(_plugins, true);
     }
 
