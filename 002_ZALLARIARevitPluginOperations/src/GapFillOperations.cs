@@ -289,16 +289,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 return new { error = $"Could not resolve category '{categoryName}'.",
                              known = CategoryMapper.KnownNames().ToList() };
 
-            var tagged = new HashSet<string>();
-            foreach (var tag in new FilteredElementCollector(doc, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>())
-            {
-                try
-                {
-                    foreach (var eid in tag.GetTaggedLocalElementIds())
-                        tagged.Add(RevitCompat.IdStr(eid));
-                }
-                catch { /* tag without readable references: its element counts as untagged */ }
-            }
+            var tagged = TagElementsOperation.TaggedElementIds(doc, view.Id);
 
             var all = new FilteredElementCollector(doc, view.Id).OfCategory(bic).WhereElementIsNotElementType().ToList();
             var untagged = all.Where(e => !tagged.Contains(RevitCompat.IdStr(e.Id))).ToList();

@@ -115,7 +115,7 @@ public class TagElementsOperation : IRevitOperation
     }
 
     /// <summary>Ids already carrying an independent tag in this view (cheap, one collector).</summary>
-    private static HashSet<string> TaggedElementIds(Document doc, ElementId viewId)
+    internal static HashSet<string> TaggedElementIds(Document doc, ElementId viewId)
     {
         var ids = new HashSet<string>();
         var tags = new FilteredElementCollector(doc, viewId)
