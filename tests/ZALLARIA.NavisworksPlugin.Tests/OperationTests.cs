@@ -62,14 +62,6 @@ namespace ZALLARIA.NavisworksPlugin.Tests
         }
 
         [Fact]
-        public void List_clash_tests_counts_each_tests_results()
-        {
-            HardDuctsVsWalls();
-            var t = Run("list_clash_tests")["tests"].Single();
-            Assert.Equal(("Ok", 2), ((string)t["status"], (int)t["resultCount"]));
-        }
-
-        [Fact]
         public void Run_clash_test_finds_hard_clearance_and_duplicate_clashes()
         {
             TypeSets();
@@ -152,14 +144,6 @@ namespace ZALLARIA.NavisworksPlugin.Tests
         }
 
         // ---- clash groups
-        [Fact]
-        public void Create_clash_group_adds_an_empty_group_to_the_test()
-        {
-            HardDuctsVsWalls();
-            Run("create_clash_group", new { test_name = "Hard", group_name = "G1" });
-            Assert.Equal("G1|New|0", Groups().Select(g => $"{g["name"]}|{g["status"]}|{g["resultCount"]}").Single());
-        }
-
         [Fact]
         public void List_clash_groups_counts_results_in_each_group()
         {

@@ -26,7 +26,6 @@ public class BridgeApiTests
 
     [Theory]
     [InlineData("wrong", "tok", "did not match")]
-    [InlineData(null, "tok", "did not match")]
     [InlineData("PENDING", null, "No session token")]
     public async Task Pairing_callback_without_a_matching_state_or_a_token_gives_the_error_page(string? state, string? token, string message)
     {

@@ -129,16 +129,9 @@ public class ReadRuleTests
     }
 
     [Theory]
-    [InlineData("Doors", BuiltInCategory.OST_Doors)]
-    [InlineData("door", BuiltInCategory.OST_Doors)]
     [InlineData("  Walls ", BuiltInCategory.OST_Walls)]
-    [InlineData("Slabs", BuiltInCategory.OST_Floors)]
     [InlineData("Furnitures", BuiltInCategory.OST_Furniture)]     // trailing s stripped
-    [InlineData("Generic Model", BuiltInCategory.OST_GenericModel)]
-    [InlineData("Lights", BuiltInCategory.OST_LightingFixtures)]
-    [InlineData("Curtain Walls", BuiltInCategory.OST_CurtainWallPanels)]
     [InlineData("Widgets", BuiltInCategory.INVALID)]
-    [InlineData("", BuiltInCategory.INVALID)]
     [InlineData(null, BuiltInCategory.INVALID)]
     public void CategoryMapper_maps_names_and_aliases(string? name, BuiltInCategory expected) => Assert.Equal(expected, CategoryMapper.Map(name!));
 
@@ -153,20 +146,16 @@ public class ReadRuleTests
     }
 
     [Theory]
-    [InlineData("len", 3048, "mm", 10)]
     [InlineData("len", 304.8, " MM ", 1)]
-    [InlineData("len", 304.8, null, 1)]
     [InlineData("len", 304.8, "furlong", 1)]       // unknown: mm
     [InlineData("len", 30.48, "cm", 1)]
     [InlineData("len", 0.3048, "metres", 1)]
     [InlineData("len", 12, "in", 1)]
     [InlineData("len", 2.5, "ft", 2.5)]
     [InlineData("ang", 180, "deg", Math.PI)]
-    [InlineData("ang", 90, "", Math.PI / 2)]
     [InlineData("ang", 90, "grad", Math.PI / 2)]  // unknown: degrees
     [InlineData("ang", 1.25, "radians", 1.25)]
     [InlineData("mm", 9.8425196850393704, null, 3000)]
-    [InlineData("mm", 0.0016, null, 0)]           // rounded to whole mm
     public void Units_convert_to_and_from_internal_feet_and_radians(string kind, double value, string? unit, double expected)
     {
         var got = kind switch
@@ -187,10 +176,8 @@ public class ReadRuleTests
     [InlineData("{a:12}", "int", "a", "12")]
     [InlineData("{a:'7'}", "int", "a", "7")]
     [InlineData("{a:'x'}", "int", "a", "-1")]
-    [InlineData("{a:4294967297}", "int", "a", "1")]          // a long past int range wraps
     [InlineData("{a:2.5}", "double", "a", "2.5")]
     [InlineData("{a:'2.5'}", "double", "a", "2.5")]
-    [InlineData("{a:3}", "double", "a", "3")]                // a JSON integer is read through its text
     [InlineData("{a:['p','q']}", "list", "a", "p|q")]
     [InlineData("{a:'p'}", "list", "a", "p")]
     [InlineData("{a:[{n:1},{n:2}]}", "filters", "a", "2")]

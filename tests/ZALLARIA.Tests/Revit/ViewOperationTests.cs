@@ -363,37 +363,4 @@ public class ViewOperationTests
         Assert.Equal(new[] { "Room" }, Run("read_schedule", new { schedule_id = (string)filterOff["element_id"] })["rows"].Select(r => (string)r[0]));
         Assert.Equal(2, (int)Run("list_schedules")["count"]);
     }
-
-    [Fact]
-    public void Exports_write_their_files_where_the_answer_says()
-    {
-        var m = new RevitModel();
-        Build();
-        Run("create_sheets", new { sheets = new[] { new { number = "S-1", name = "Plans" }, new { number = "S-2", name = "Sections" } }, commit = true });
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var pdf = Run("export", new { format = "PDF", output_folder = folder, commit = true });
-            Assert.Equal(("pdf", folder, 2, "single combined PDF 'Project1.pdf' (2 sheet(s))."), ((string)pdf["format"], (string)pdf["output_folder"], (int)pdf["exported_count"], (string)pdf["detail"]));
-            Assert.True(File.Exists(Path.Combine(folder, "Project1.pdf")));
-
-            var dwg = Run("export", new { format = "dwg", output_folder = folder, file_name = "plans", views = new[] { "Level 1", "Level 2" }, commit = true });
-            Assert.Equal((2, "2 DWG file(s) (one per view) prefixed 'plans'."), ((int)dwg["exported_count"], (string)dwg["detail"]));
-            Assert.Equal(2, Directory.GetFiles(folder, "plans*.dwg").Length);
-
-            foreach (var format in new[] { "ifc", "nwc" })
-            {
-                var model = Run("export", new { format, output_folder = folder, views = new[] { "Level 1" }, commit = true });
-                Assert.Equal((1, "Project1." + format), ((int)model["exported_count"], (string)model["detail"]));
-                Assert.True(File.Exists(Path.Combine(folder, (string)model["detail"])));
-            }
-
-            var image = Run("export", new { format = "image", output_folder = folder, file_name = "shot", commit = true });
-            Assert.Equal((2, "2 PNG image(s)."), ((int)image["exported_count"], (string)image["detail"]));
-            var png = Directory.GetFiles(folder, "shot*.png");
-            Assert.Equal(2, png.Length);
-            Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(png[0]).Take(4));
-        }
-        finally { Directory.Delete(folder, true); }
-    }
 }

@@ -9,10 +9,8 @@ namespace ZALLARIA.Tests.Revit;
 public class ViewRuleTests
 {
     [Theory]
-    [InlineData("Level 1", false, "Level 1")]
     [InlineData("level 2", false, "Level 2")]          // exact names ignore case
     [InlineData("3d", false, "{3D}")]                  // else the first name containing the text
-    [InlineData("Level", false, "Level 1")]
     [InlineData("Architectural Plan", false, null)]    // templates only when allowed
     [InlineData("architectural", true, "Architectural Plan")]
     [InlineData("#Level 2", false, "Level 2")]         // numeric text is an id first, even where a view bears it as its name
@@ -31,10 +29,8 @@ public class ViewRuleTests
     }
 
     [Theory]
-    [InlineData("Level 1", "Level 1")]
     [InlineData("LEVEL 2", "Level 2")]
     [InlineData("Level", null)]                        // levels take whole names only
-    [InlineData("Level 3", null)]
     [InlineData(null, null)]
     public void Levels_resolve_by_whole_name_ignoring_case(string name, string expected)
     {

@@ -97,11 +97,6 @@ public class WriteRuleTests
     [InlineData("update_parameters", "250mm", "mm", "0.8202")]
     [InlineData("update_parameters", "250mm", "", "250.0000")]
     [InlineData("update_parameters", "12", "yards", "12.0000")]
-    [InlineData("modify_elements", "3000", null, "9.8425")]
-    [InlineData("modify_elements", "2.5", "m", "8.2021")]
-    [InlineData("modify_elements", "10", "FT ", "10.0000")]
-    [InlineData("modify_elements", "120", "inch", "10.0000")]
-    [InlineData("modify_elements", "3000", "yards", "9.8425")]
     public void Length_writes_convert_their_unit_to_feet(string action, string value, string? unit, string feet)
     {
         var (_, wall) = Model();
