@@ -8,7 +8,7 @@ using Autodesk.Revit.UI;
 
 var manifest = args.Length > 0 ? File.ReadAllText(args[0]) : $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <RevitAddIns><AddIn Type=""Application""><Name>ZALLARIA Bridge</Name>
-<Assembly>{Path.Combine(AppContext.BaseDirectory, "ZALLARIA.RevitPlugin.dll")}</Assembly>
+<Assembly>{Path.GetFullPath(typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AddIn").Value!)}</Assembly>
 <FullClassName>ZALLARIA.RevitPlugin.ZALLARIAApplication</FullClassName></AddIn></RevitAddIns>";
 var addIn = XDocument.Parse(manifest).Root!.Elements("AddIn").First(a => (string?)a.Attribute("Type") == "Application");
 

@@ -1,4 +1,6 @@
+using System.Reflection;
 using Xunit;
+using ZALLARIA.Bridge.Installer;
 
 namespace ZALLARIA.Tests.Bridge;
 
@@ -40,10 +42,11 @@ public sealed class InstallCliTests : IDisposable
     }
 
     [Fact]
-    public void Installed_hosts_get_the_addin_manifest_and_the_plugin_folder()
+    public void Installed_hosts_get_the_addin_manifest_and_the_built_plugins()
     {
         Directory.CreateDirectory(Path.Combine("Autodesk", "Revit 2025"));
         Directory.CreateDirectory(Path.Combine("Autodesk", "Navisworks Manage 2025"));
+        Assert.False(PluginInstallerService.IsRevitPluginInstalled() || PluginInstallerService.IsNavisworksPluginInstalled());
 
         var (_, code, log) = Run("--install-revit", "--install-navisworks", "--register-autostart");
 
@@ -54,10 +57,27 @@ public sealed class InstallCliTests : IDisposable
             "Navisworks: ZALLARIA Navisworks plugin installed for 1 version(s): 2025.",
             "Autostart: registered."
         }, log.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
-        var manifest = File.ReadAllText(Path.Combine(_folders.Root, "appdata", "Autodesk", "Revit", "Addins", "2025", "ZALLARIAPlugin.addin"));
-        Assert.Contains("ZALLARIA.RevitPlugin.dll</Assembly>", manifest);
+        Assert.True(PluginInstallerService.IsRevitPluginInstalled() && PluginInstallerService.IsNavisworksPluginInstalled());
+
+        var addins = Path.Combine(_folders.Root, "appdata", "Autodesk", "Revit", "Addins", "2025");
+        var addin = Path.Combine(addins, "ZALLARIA", "ZALLARIA.RevitPlugin.dll");
+        var manifest = File.ReadAllText(Path.Combine(addins, "ZALLARIAPlugin.addin"));
+        Assert.Contains($"<Assembly>{addin}</Assembly>", manifest);
         Assert.Contains("<FullClassName>ZALLARIA.RevitPlugin.ZALLARIAApplication</FullClassName>", manifest);
-        Assert.True(Directory.Exists(Path.Combine("Autodesk", "Navisworks Manage 2025", "Plugins", "ZALLARIA.NavisworksPlugin")));
+        Assert.Equal("ZALLARIA.RevitPlugin", AssemblyName.GetAssemblyName(addin).Name);
+        AssertHolds(Path.GetDirectoryName(addin)!, "RevitAPI.dll", "ZALLARIA.Shared.dll", "Newtonsoft.Json.dll", "Microsoft.CodeAnalysis.CSharp.Scripting.dll");
+
+        var navisworks = Path.Combine("Autodesk", "Navisworks Manage 2025", "Plugins", "ZALLARIA.NavisworksPlugin");
+        Assert.Equal("ZALLARIA.NavisworksPlugin", AssemblyName.GetAssemblyName(Path.Combine(navisworks, "ZALLARIA.NavisworksPlugin.dll")).Name);
+        AssertHolds(navisworks, "Autodesk.Navisworks.Api.dll", "ZALLARIA.Shared.dll", "Newtonsoft.Json.dll");
+    }
+
+    /// <summary>The plug-in folder holds what the plug-in loads beside its host, and not the host's own API.</summary>
+    private static void AssertHolds(string folder, string hostApi, params string[] files)
+    {
+        var names = Directory.GetFiles(folder).Select(Path.GetFileName).ToList();
+        Assert.DoesNotContain(hostApi, names);
+        Assert.All(files, f => Assert.Contains(f, names));
     }
 }
 

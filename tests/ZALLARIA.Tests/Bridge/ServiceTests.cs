@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZALLARIA.Bridge.Installer;
 using ZALLARIA.Bridge.Services;
 
 namespace ZALLARIA.Tests.Bridge;
@@ -191,31 +190,18 @@ public class ServiceTests
 }
 
 /// <summary>
-/// AutodeskApps and the installer's detection, in a temporary folder as in InstallCliTests; the
-/// Navisworks plug-in's source is staged beside the Bridge assembly, where the installer reads it.
+/// AutodeskApps' detection, in a temporary folder as in InstallCliTests.
 /// </summary>
 public sealed class AutodeskDetectionTests : IDisposable
 {
     private readonly HostFolders _folders = new();
-    private readonly string _plugins = Path.Combine(Path.GetDirectoryName(typeof(PluginRegistry).Assembly.Location)!, "plugins");
-    private readonly bool _hadPlugins;
 
-    public AutodeskDetectionTests()
-    {
-        _hadPlugins = Directory.Exists(_plugins);
-    }
-
-    public void Dispose()
-    {
-        _folders.Dispose();
-        if (!_hadPlugins && Directory.Exists(_plugins)) Directory.Delete(_plugins, true);
-    }
+    public void Dispose() => _folders.Dispose();
 
     [Fact]
-    public void Installed_hosts_are_found_from_their_folders_and_the_installed_plugins_are_seen()
+    public void Installed_hosts_are_found_from_their_folders()
     {
         Assert.False(AutodeskApps.LaunchRevit() || AutodeskApps.LaunchNavisworks());
-        Assert.False(PluginInstallerService.IsRevitPluginInstalled() || PluginInstallerService.IsNavisworksPluginInstalled());
 
         foreach (var exe in new[] { "Revit 2024/Revit.exe", "Revit 2026/Revit.exe", "Navisworks Manage 2025/Roamer.exe" })
         {
@@ -225,11 +211,5 @@ public sealed class AutodeskDetectionTests : IDisposable
         Directory.CreateDirectory(Path.Combine("Autodesk", "Revit 2023")); // a folder without Revit.exe
         Assert.Equal(new[] { "2024", "2026" }, AutodeskApps.InstalledRevitVersions());
         Assert.Equal(new[] { "2025" }, AutodeskApps.InstalledNavisworksVersions());
-
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_plugins, "navisworks")).FullName, "ZALLARIA.NavisworksPlugin.dll"), "");
-        PluginInstallerService.InstallRevitPlugin();
-        PluginInstallerService.InstallNavisworksPlugin();
-        Assert.True(PluginInstallerService.IsRevitPluginInstalled());
-        Assert.True(PluginInstallerService.IsNavisworksPluginInstalled());
     }
 }
