@@ -156,12 +156,13 @@ namespace ZALLARIA.NavisworksPlugin.Tests
         }
 
         [Fact]
-        public void Add_clashes_to_group_puts_the_named_results_in_the_group()
+        public void Add_clashes_to_group_moves_the_named_results_into_the_group()
         {
             HardDuctsVsWalls();
             Run("create_clash_group", new { test_name = "Hard", group_name = "G1" });
-            Assert.Equal(1, (int)Run("add_clashes_to_group", new { test_name = "Hard", group_name = "g1", clash_names = new[] { "Clash2", "Clash7" } })["addedCount"]);
-            Assert.Equal("Clash2", Clashes().Single(c => (string)c["group"] == "G1")["name"]);
+            Assert.Equal(2, (int)Run("add_clashes_to_group", new { test_name = "Hard", group_name = "g1", clash_names = new[] { "Clash2", "Clash7", "Clash1" } })["addedCount"]);
+            Assert.Equal(new[] { "Clash1:G1", "Clash2:G1" }, Clashes().Select(c => $"{c["name"]}:{c["group"]}"));
+            Assert.Equal(2, (int)Run("list_clash_tests")["tests"][0]["resultCount"]);
             Assert.Contains("Group 'G9' not found", Fails("add_clashes_to_group", new { test_name = "Hard", group_name = "G9" }));
         }
 

@@ -89,16 +89,23 @@ namespace ZALLARIA.NavisworksPlugin.Operations
                 if (arr != null) foreach (var item in arr) clashNames.Add(item.ToString());
             }
 
-            int moved = 0;
+            int moved = 0, index = 0;
+            var originals = new List<int>();
             SavedItemReference testRef = testsData.TestsData.CreateReference(test);
             foreach (SavedItem child in ((ClashTest)testsData.TestsData.ResolveReference(testRef)).Children)
             {
                 if (child is ClashResult result && clashNames.Contains(result.DisplayName))
                 {
                     testsData.TestsData.TestsAddCopy(group, result);
+                    originals.Add(index);
                     moved++;
                 }
+                index++;
             }
+            // The copies stand in the group now; the originals leave the test, the last first so
+            // that the earlier indices still hold.
+            for (int i = originals.Count - 1; i >= 0; i--)
+                testsData.TestsData.TestsRemoveAt((ClashTest)testsData.TestsData.ResolveReference(testRef), originals[i]);
 
             return new { test = testName, group = groupName, addedCount = moved };
         }
