@@ -87,9 +87,9 @@ namespace ZALLARIA.RevitPlugin.Operations
                 return new { error = "No wall type available in this project." };
 
             if (!commit)
-                return CreateLevelsOperation.Preview("walls", new List<object> {
-                    new { count = specs.Count, type = wallType.Name, level = level.Name,
-                          height_mm = Units.InternalToMm(heightInternal) } });
+                return CreateLevelsOperation.Preview("walls", specs.Select(_ => (object)
+                    new { type = wallType.Name, level = level.Name,
+                          height_mm = Units.InternalToMm(heightInternal) }).ToList());
 
             var results = new List<object>();
             using (var t = new Transaction(doc, "ZALLARIA: create walls"))

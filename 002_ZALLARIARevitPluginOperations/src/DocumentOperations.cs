@@ -251,6 +251,9 @@ namespace ZALLARIA.RevitPlugin.Operations
             // ---- Preview: dry-run every step, nothing changes, nothing committed ----
             if (!commit)
             {
+                // Some steps have no preview and write; the group rolls back whatever they wrote.
+                using var dryRun = new TransactionGroup(doc, "ZALLARIA: plan preview");
+                dryRun.Start();
                 for (int i = 0; i < resolved.Count; i++)
                 {
                     var (action, stepParams) = resolved[i];
@@ -261,6 +264,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                     catch (Exception ex) { res = new { error = ex.Message }; }
                     stepResults.Add(new { step = i, action, result = res });
                 }
+                dryRun.RollBack();
                 return new Dictionary<string, object>
                 {
                     ["mode"] = "preview",
@@ -351,23 +355,21 @@ namespace ZALLARIA.RevitPlugin.Operations
             return new Dictionary<string, object>();
         }
 
-        // True when an op's result signals failure (IRevitOperations return anonymous objects with an "error" property).
-        private static bool HasError(object res)
-        {
-            // Results may be dictionaries or anonymous objects, so both shapes are checked. An
-            // "error" key or property set to null counts as success.
-            if (res is System.Collections.Generic.IDictionary<string, object> d)
-                return d.ContainsKey("error") && d["error"] != null;
-            var prop = res?.GetType().GetProperty("error");
-            return prop != null && prop.GetValue(res) != null;
-        }
+        // True when an op's result signals failure: an "error" (Tier5Views: "Error"), or the element
+        // selector's category error, returned as is, whose text stands under "message" beside "recovery".
+        private static bool HasError(object res) => ErrorOf(res) != null;
 
         private static string ErrorOf(object res)
+            => (Member(res, "error") ?? (Member(res, "recovery") != null ? Member(res, "message") : null))?.ToString();
+
+        // Results may be dictionaries or anonymous objects, so both shapes are read, the name in any
+        // case. A member set to null counts as absent.
+        private static object Member(object res, string name)
         {
-            if (res is System.Collections.Generic.IDictionary<string, object> d && d.TryGetValue("error", out var e))
-                return e != null ? e.ToString() : null;
-            var prop = res?.GetType().GetProperty("error");
-            return prop?.GetValue(res)?.ToString();
+            if (res is System.Collections.Generic.IDictionary<string, object> d)
+                return d.FirstOrDefault(kv => string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            var prop = res?.GetType().GetProperty(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+            return prop?.GetValue(res);
         }
     }
 }

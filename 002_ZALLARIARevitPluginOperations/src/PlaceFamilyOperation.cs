@@ -37,9 +37,9 @@ namespace ZALLARIA.RevitPlugin.Operations
                 return new { error = "Provide 'points' (each with x/y/z in mm)." };
 
             if (!commit)
-                return CreateLevelsOperation.Preview("instances", new List<object> {
-                    new { count = pts.Count, family = symbol.FamilyName, type = symbol.Name,
-                          level = level?.Name } });
+                return CreateLevelsOperation.Preview("instances", pts.Select(_ => (object)
+                    new { family = symbol.FamilyName, type = symbol.Name,
+                          level = level?.Name }).ToList());
 
             var results = new List<object>();
             using (var t = new Transaction(doc, "ZALLARIA: place family"))

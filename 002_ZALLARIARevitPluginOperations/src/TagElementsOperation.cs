@@ -114,10 +114,12 @@ public class TagElementsOperation : IRevitOperation
         return result;
     }
 
-    /// <summary>Ids already carrying an independent tag in this view (cheap, one collector).</summary>
+    /// <summary>Ids already carrying an independent tag or, for rooms, a room tag in this view.</summary>
     internal static HashSet<string> TaggedElementIds(Document doc, ElementId viewId)
     {
-        var ids = new HashSet<string>();
+        // A room tag is not an IndependentTag; it names its room itself.
+        var ids = new FilteredElementCollector(doc, viewId).OfCategory(BuiltInCategory.OST_RoomTags)
+            .OfType<RoomTag>().Select(t => RevitCompat.IdStr(t.TaggedLocalRoomId)).ToHashSet();
         var tags = new FilteredElementCollector(doc, viewId)
             .OfClass(typeof(IndependentTag))
             .Cast<IndependentTag>();

@@ -110,7 +110,7 @@ public class CreateViewOperation : IRevitOperation
         if (direction == "ew")
         {
             viewDir = XYZ.BasisY;
-            xAxis = new XYZ(-1, 0, 0);
+            xAxis = new XYZ(1, 0, 0);
             width = (max.Y - min.Y) * 0.5;
             depth = (max.X - min.X) * 0.5;
         }

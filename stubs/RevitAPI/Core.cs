@@ -91,6 +91,7 @@ namespace Autodesk.Revit.DB
         internal string AsValueString() => StorageType switch
         {
             StorageType.Double when Definition.Spec == SpecTypeId.Length => Math.Round(AsDouble() * 304.8) + " mm",
+            StorageType.Double when Definition.Spec == SpecTypeId.Area => (AsDouble() * 0.09290304).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " m²",
             StorageType.Double => AsDouble().ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),
             StorageType.Integer => AsInteger().ToString(),
             StorageType.ElementId => Owner?.Document?.GetElement(AsElementId())?.Name ?? AsElementId().ToString(),

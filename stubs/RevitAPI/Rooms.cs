@@ -57,6 +57,7 @@ namespace Autodesk.Revit.DB.Architecture
     {
         internal ElementId RoomId;
         public RoomTag() { Cat = BuiltInCategory.OST_RoomTags; }
+        public ElementId TaggedLocalRoomId => RoomId;
         internal override bool DependsOn(Element e) => e.Id == RoomId || base.DependsOn(e);
     }
 }

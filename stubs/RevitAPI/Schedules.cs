@@ -102,19 +102,25 @@ namespace Autodesk.Revit.DB
             var p = e.LookupParameter(f.Name) ?? type?.LookupParameter(f.Name);
             return p == null ? "" : p.AsValueString() ?? "";
         }
+        /// <summary>A number sorts by its value, other cells by their text.</summary>
+        internal (double, string) SortKey(Element e, ScheduleField f)
+        {
+            var p = e.LookupParameter(f.Name) ?? (Doc.GetElement(e.GetTypeId()) as ElementType)?.LookupParameter(f.Name);
+            return p?.StorageType == StorageType.Double ? (p.AsDouble(), "") : (0, Cell(e, f));
+        }
         internal List<List<string>> Table()
         {
-            var rows = Rows().Select(e => Def.Fields.Select(f => Cell(e, f)).ToList()).ToList();
-            foreach (var f in Def.FiltersV) { var i = Def.Fields.FindIndex(x => x.FieldId.Equals(f.FieldId)); rows = rows.Where(r => f.Keeps(r[i])).ToList(); }
-            IOrderedEnumerable<List<string>> sorted = null;
+            var rows = Rows().Select(e => (e, cells: Def.Fields.Select(f => Cell(e, f)).ToList())).ToList();
+            foreach (var f in Def.FiltersV) { var i = Def.Fields.FindIndex(x => x.FieldId.Equals(f.FieldId)); rows = rows.Where(r => f.Keeps(r.cells[i])).ToList(); }
+            IOrderedEnumerable<(Element e, List<string> cells)> sorted = null;
             foreach (var s in Def.Sorts)
             {
-                var i = Def.Fields.FindIndex(x => x.FieldId.Equals(s.FieldId));
-                sorted = sorted == null ? rows.OrderBy(r => r[i]) : sorted.ThenBy(r => r[i]);
+                var f = Def.Fields.Find(x => x.FieldId.Equals(s.FieldId));
+                sorted = sorted == null ? rows.OrderBy(r => SortKey(r.e, f)) : sorted.ThenBy(r => SortKey(r.e, f));
             }
             rows = sorted?.ToList() ?? rows;
             var visible = Def.Fields.Select((f, i) => (f, i)).Where(x => !x.f.IsHidden).Select(x => x.i).ToList();
-            return rows.Select(r => visible.Select(i => r[i]).ToList()).ToList();
+            return rows.Select(r => visible.Select(i => r.cells[i]).ToList()).ToList();
         }
         public TableData GetTableData() => new TableData(this);
         public string GetCellText(SectionType s, int row, int col)

@@ -177,6 +177,7 @@ public class ViewOperationTests
         var rooms = Run("tag_all_rooms", new { commit = true });
         Assert.Equal(1, (int)rooms["affected"]);
         Assert.Single(Shown("Room Tags"));
+        Assert.Equal(0, (int)Run("find_untagged_elements", new { category = "Rooms" })["untagged_count"]);
 
         var desk = Run("tag_elements", new { category = "Furniture", add_leader = true, commit = true });
         Assert.Equal(1, (int)desk["affected"]);

@@ -26,15 +26,13 @@ public class WriteOperationTests
     internal static string? SampleParam(JToken query, int i, string name) =>
         (string?)query["sample"]![i]!["parameters"]!.First(p => (string?)p["name"] == name)["value"];
 
-    internal static string[] Box(string level = "Level 1") => Ids(Run("create_walls", new
+    static readonly object[] Segments =
     {
-        level, height_mm = 3000, commit = true,
-        segments = new[]
-        {
-            new { start_x = 0, start_y = 0, end_x = 6000, end_y = 0 }, new { start_x = 6000, start_y = 0, end_x = 6000, end_y = 4000 },
-            new { start_x = 6000, start_y = 4000, end_x = 0, end_y = 4000 }, new { start_x = 0, start_y = 4000, end_x = 0, end_y = 0 },
-        },
-    }));
+        new { start_x = 0, start_y = 0, end_x = 6000, end_y = 0 }, new { start_x = 6000, start_y = 0, end_x = 6000, end_y = 4000 },
+        new { start_x = 6000, start_y = 4000, end_x = 0, end_y = 4000 }, new { start_x = 0, start_y = 4000, end_x = 0, end_y = 0 },
+    };
+
+    internal static string[] Box(string level = "Level 1") => Ids(Run("create_walls", new { level, height_mm = 3000, commit = true, segments = Segments }));
 
     static readonly object[] Rect = { new { x = 0, y = 0 }, new { x = 6000, y = 0 }, new { x = 6000, y = 4000 }, new { x = 0, y = 4000 } };
 
@@ -67,6 +65,7 @@ public class WriteOperationTests
     public void Walls_rooms_floors_ceilings_and_roofs_are_created_where_asked()
     {
         _ = new RevitModel();
+        Assert.Equal("Preview only — would create 4 walls. Re-call with commit:true.", (string?)Run("create_walls", new { level = "Level 1", segments = Segments })["note"]);
         Assert.Equal(4, Box().Length);
         var walls = Query("walls", parameters: true);
         Assert.Equal(4, (int)walls["summary"]!["by_level"]!["Level 1"]!);
@@ -102,7 +101,9 @@ public class WriteOperationTests
         _ = new RevitModel();
         var wall = Box()[0];
 
-        Assert.Equal(2, Ids(Run("place_family", new { family_name = "Desk", level = "Level 1", commit = true, points = new[] { new { x = 1000, y = 1000 }, new { x = 3000, y = 1000 } } })).Length);
+        var points = new[] { new { x = 1000, y = 1000 }, new { x = 3000, y = 1000 } };
+        Assert.Equal(2, (int)Run("place_family", new { family_name = "Desk", level = "Level 1", points })["count"]!);
+        Assert.Equal(2, Ids(Run("place_family", new { family_name = "Desk", level = "Level 1", commit = true, points })).Length);
         Run("create_point_based_element", new { family_name = "Desk", x = 5000, y = 3000, level = "Level 1", commit = true });
         var desks = Query("furniture");
         Assert.Equal(3, (int)desks["summary"]!["by_type"]!["1525 x 762mm"]!);

@@ -88,30 +88,35 @@ public class WriteRuleTests
     }
 
     [Theory]
-    [InlineData("update_parameters", "3000", "mm", "9.8425")]
-    [InlineData("update_parameters", "2.5", "m", "8.2021")]
-    [InlineData("update_parameters", "250", "cm", "8.2021")]
-    [InlineData("update_parameters", "120", "in", "10.0000")]
-    [InlineData("update_parameters", "10", "ft", "10.0000")]
-    [InlineData("update_parameters", "10", "m2", "107.6426")]
-    [InlineData("update_parameters", "250mm", "mm", "0.8202")]
-    [InlineData("update_parameters", "250mm", "", "250.0000")]
-    [InlineData("update_parameters", "12", "yards", "12.0000")]
-    public void Length_writes_convert_their_unit_to_feet(string action, string value, string? unit, string feet)
+    [InlineData("3000", "mm", "9.8425")]
+    [InlineData("2.5", "m", "8.2021")]
+    [InlineData("250", "cm", "8.2021")]
+    [InlineData("120", "in", "10.0000")]
+    [InlineData("10", "ft", "10.0000")]
+    [InlineData("10", "m2", "107.6426")]
+    [InlineData("250mm", "mm", "0.8202")]
+    [InlineData("250mm", "", "250.0000")]
+    [InlineData("12", "yards", "12.0000")]
+    public void Update_parameters_converts_a_length_from_its_unit_to_feet(string value, string? unit, string feet)
     {
         var (_, wall) = Model();
-        var reply = action == "update_parameters"
-            ? Run(action, new { updates = new[] { new { element_id = wall, parameter_name = "Unconnected Height", value, unit } } })
-            : Run(action, new { element_ids = new[] { wall }, parameter = "Unconnected Height", value, unit, commit = true });
-        Assert.Equal(1, (int)(reply["updated"] ?? reply["affected"])!);
+        var reply = Run("update_parameters", new { updates = new[] { new { element_id = wall, parameter_name = "Unconnected Height", value, unit } } });
+        Assert.Equal(1, (int)reply["updated"]!);
         Assert.Equal(feet, Param(wall, "Unconnected Height"));
     }
 
-    static object[] Plan(string wall) => new object[]
+    /// <summary>update_parameters has no preview and writes; step 2 fails, its error under "error", "Error"
+    /// (create_view) or, from the element selector, "message" (delete_elements).</summary>
+    static object[] Plan(string wall, string failing = "create_walls") => new object[]
     {
-        new { action = "modify_elements", parameters = new { element_ids = new[] { wall }, parameter = "Comments", value = "planned" } },
+        new { action = "update_parameters", parameters = new { updates = new[] { new { element_id = wall, parameter_name = "Comments", value = "planned" } } } },
         new { action = "revit_create_levels", parameters = new { name = "L3", elevation = 8000 } },
-        new { action = "create_walls", @params = new { level = "Nowhere", start_x = 0, start_y = 0, end_x = 3000, end_y = 0 } },
+        failing switch
+        {
+            "create_view" => new { action = failing, parameters = new { view_type = "bogus" } },
+            "delete_elements" => (object)new { action = failing, parameters = new { category = "Sofas" } },
+            _ => new { action = "create_walls", @params = new { level = "Nowhere", start_x = 0, start_y = 0, end_x = 3000, end_y = 0 } },
+        },
         new { action = "create_grids", parameters = new { name = "Z", start_x = 0, start_y = 0, end_x = 0, end_y = 5000 } },
     };
 
@@ -124,8 +129,8 @@ public class WriteRuleTests
 
         var reply = Run("run_plan", new { steps });
         Assert.Equal(("preview", 4), ((string?)reply["mode"], (int)reply["total_steps"]!));
-        Assert.Equal(new[] { "modify_elements", "create_levels", "create_walls", "create_grids" }, reply["steps"]!.Select(s => (string?)s["action"]));
-        Assert.Equal(new[] { "preview", "preview", null, "preview" }, reply["steps"]!.Select(s => (string?)s["result"]!["mode"]));
+        Assert.Equal(new[] { "update_parameters", "create_levels", "create_walls", "create_grids" }, reply["steps"]!.Select(s => (string?)s["action"]));
+        Assert.Equal(new[] { null, "preview", null, "preview" }, reply["steps"]!.Select(s => (string?)s["result"]!["mode"]));
         Assert.Equal("A valid 'level' is required.", (string?)reply["steps"]![2]!["result"]!["error"]);
         Assert.Equal((2, "", 0), ((int)Run("get_levels")["count"]!, Param(wall, "Comments"), (int)Query("grids")["summary"]!["matched"]!));
 
@@ -136,14 +141,16 @@ public class WriteRuleTests
     }
 
     [Theory]
-    [InlineData(true, 3, true, new[] { "Level 1", "Level 2" }, "", 0)]
-    [InlineData(false, 4, false, new[] { "Level 1", "Level 2", "L3" }, "planned", 1)]
-    public void Run_plan_commit_rolls_back_every_step_on_a_failure_when_strict_and_keeps_the_rest_when_not(bool strict, int executed, bool rolledBack, string[] levels, string comments, int grids)
+    [InlineData(true, "create_walls", 3, true, new[] { "Level 1", "Level 2" }, "", 0)]
+    [InlineData(true, "create_view", 3, true, new[] { "Level 1", "Level 2" }, "", 0)]
+    [InlineData(true, "delete_elements", 3, true, new[] { "Level 1", "Level 2" }, "", 0)]
+    [InlineData(false, "create_walls", 4, false, new[] { "Level 1", "Level 2", "L3" }, "planned", 1)]
+    public void Run_plan_commit_rolls_back_every_step_on_a_failure_when_strict_and_keeps_the_rest_when_not(bool strict, string failing, int executed, bool rolledBack, string[] levels, string comments, int grids)
     {
         var (_, wall) = Model();
         var before = Run("query_elements")["summary"]!["matched"]!;
 
-        var reply = Run("run_plan", new { mode = "COMMIT", strict, steps = Plan(wall) });
+        var reply = Run("run_plan", new { mode = "COMMIT", strict, steps = Plan(wall, failing) });
         Assert.Equal(("committed", executed, rolledBack), ((string?)reply["mode"], (int)reply["executed"]!, (bool)reply["rolled_back"]!));
         Assert.Equal(strict ? 2 : (int?)null, (int?)reply.SelectToken("failed_step.step"));
         Assert.Equal("committed", (string?)reply["steps"]![1]!["result"]!["mode"]);
