@@ -99,15 +99,13 @@ namespace Autodesk.Revit.DB
                 case "Family and Type": return type == null ? "" : type.FamilyName + ": " + type.Name;
                 case "Type": if (e.LookupParameter("Type") == null) return type?.Name ?? ""; break;
             }
-            var p = e.LookupParameter(f.Name) ?? type?.LookupParameter(f.Name);
+            var p = Param(e, f);
             return p == null ? "" : p.AsValueString() ?? "";
         }
+        Parameter Param(Element e, ScheduleField f) => e.LookupParameter(f.Name) ?? (Doc.GetElement(e.GetTypeId()) as ElementType)?.LookupParameter(f.Name);
         /// <summary>A number sorts by its value, other cells by their text.</summary>
         internal (double, string) SortKey(Element e, ScheduleField f)
-        {
-            var p = e.LookupParameter(f.Name) ?? (Doc.GetElement(e.GetTypeId()) as ElementType)?.LookupParameter(f.Name);
-            return p?.StorageType == StorageType.Double ? (p.AsDouble(), "") : (0, Cell(e, f));
-        }
+            => Param(e, f) is { StorageType: StorageType.Double } p ? (p.AsDouble(), "") : (0, Cell(e, f));
         internal List<List<string>> Table()
         {
             var rows = Rows().Select(e => (e, cells: Def.Fields.Select(f => Cell(e, f)).ToList())).ToList();
