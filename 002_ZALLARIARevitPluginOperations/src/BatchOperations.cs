@@ -38,12 +38,12 @@ namespace ZALLARIA.RevitPlugin.Operations
             var skipped = new List<object>();
             var sample = new List<object>();
             int done = 0;
-            // This preview pass compares type names only. Elements whose current type name already
-            // equals the target go to skipped and never reach the sample.
+            // This preview pass compares type ids, so a same-named type of another family still
+            // switches. Elements already of the target type go to skipped and never reach the sample.
             foreach (var e in sel.Matched)
             {
                 var curName = ElementUtil.TypeName(e, doc);
-                if (curName == targetType.Name) { skipped.Add(new { id = RevitCompat.IdStr(e.Id), reason = "already this type" }); continue; }
+                if (e.GetTypeId() == targetType.Id) { skipped.Add(new { id = RevitCompat.IdStr(e.Id), reason = "already this type" }); continue; }
                 sample.Add(new { id = RevitCompat.IdStr(e.Id), from = curName, to = targetType.Name });
             }
 
@@ -59,7 +59,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 {
                     try
                     {
-                        if (ElementUtil.TypeName(e, doc) == targetType.Name) continue;
+                        if (e.GetTypeId() == targetType.Id) continue;
                         e.ChangeTypeId(targetType.Id);
                         done++;
                     }

@@ -123,8 +123,9 @@ namespace ZALLARIA.RevitPlugin.Operations
                             ViewPlan view = ViewPlan.Create(doc, vft.Id, lvl.Id);
                             if (scale > 0)
                                 try { view.Scale = scale; } catch { }
+                            string templateError = null;
                             if (template != null)
-                                try { view.ViewTemplateId = template.Id; } catch { }
+                                try { view.ViewTemplateId = template.Id; } catch (Exception ex) { templateError = ex.Message; }
 
                             ViewSheet sheet = ViewSheet.Create(doc, tbId);
                             sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER)?.Set(plan[i].sheet_number);
@@ -147,7 +148,8 @@ namespace ZALLARIA.RevitPlugin.Operations
                                 level = lvl.Name,
                                 view_id = RevitCompat.IdStr(view.Id),
                                 sheet_number = sheet.SheetNumber,
-                                viewport_id = placedId
+                                viewport_id = placedId,
+                                template_error = templateError
                             });
                         }
                     }

@@ -138,7 +138,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 ["mode"] = "committed",
                 ["filter_id"] = RevitCompat.IdStr(filter.Id),
                 ["filter"] = name,
-                ["applied_to"] = applyToView ? doc.ActiveView.Name : null
+                ["applied_to"] = applyToView && doc.ActiveView.AreGraphicsOverridesAllowed() ? doc.ActiveView.Name : null
             };
         }
 

@@ -32,6 +32,16 @@ namespace ZALLARIA.RevitPlugin.Operations
                     hint = "If this is intended, re-call with allow_large:true.",
                 };
 
+            // The sample and diagnostics are read before the delete: a deleted element can no
+            // longer be read.
+            var sample = matched.Take(maxResults).Select(e => new
+            {
+                id = RevitCompat.IdStr(e.Id),
+                category = e.Category?.Name ?? "Unknown",
+                type = ElementUtil.TypeName(e, doc),
+            }).ToList();
+            var diagnostics = selection.BuildDiagnostics(doc, matched);
+
             int deleted = 0;
             int cascaded = 0;
             // An empty match never opens a transaction, so deleted and cascaded stay at zero.
@@ -59,14 +69,8 @@ namespace ZALLARIA.RevitPlugin.Operations
                 ["matched"] = matched.Count,
                 ["affected"] = commit ? deleted : matched.Count,
                 ["dependents_also_removed"] = cascaded,
-                ["sample"] = matched.Take(maxResults).Select(e => new
-                {
-                    id = RevitCompat.IdStr(e.Id),
-                    category = e.Category?.Name ?? "Unknown",
-                    type = ElementUtil.TypeName(e, doc),
-                }).ToList(),
+                ["sample"] = sample,
             };
-            var diagnostics = selection.BuildDiagnostics(doc, matched);
             if (diagnostics != null) result2["diagnostics"] = diagnostics;
             // The note appears only in preview mode. Committed results carry no hint.
             if (!commit)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZALLARIA.Shared.Helpers;
@@ -32,8 +33,9 @@ namespace ZALLARIA.RevitPlugin.Operations
                         storage_type = param.StorageType.ToString(),
                         // Route through LabelUtils with the GroupTypeId to expose the
                         // human-readable group name like "Appearance", "Data",
-                        // "Identity Data".
-                        group = LabelUtils.GetLabelForGroup(param.Definition.GetGroupTypeId()),
+                        // "Identity Data". A parameter outside any group has an empty group
+                        // id, which has no label: Revit shows it under "Other".
+                        group = param.Definition.GetGroupTypeId() is ForgeTypeId g && !g.Empty() ? LabelUtils.GetLabelForGroup(g) : "Other",
                     });
                 }
                 catch { }
@@ -57,7 +59,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 case Autodesk.Revit.DB.StorageType.Integer:
                     return param.AsInteger().ToString();
                 case Autodesk.Revit.DB.StorageType.Double:
-                    return param.AsDouble().ToString("F4");
+                    return param.AsDouble().ToString("F4", CultureInfo.InvariantCulture);
                 case Autodesk.Revit.DB.StorageType.ElementId:
                     return param.AsElementId().IdStr();
                 default:

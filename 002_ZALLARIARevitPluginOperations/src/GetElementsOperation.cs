@@ -1,3 +1,4 @@
+using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZALLARIA.RevitPlugin.Operations;
@@ -196,6 +197,6 @@ public class GetElementsOperation : IRevitOperation
         // Keeps digits, '.' and '-' wherever they occur, so "3048mm" becomes 3048. Input that does
         // not parse compares as 0.
         var digits = new string(s!.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
-        return double.TryParse(digits, out var val) ? val : 0;
+        return double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out var val) ? val : 0;
     }
 }

@@ -54,8 +54,8 @@ public class OverrideGraphicsOperation : IRevitOperation
                 var ids = matched.Select(e => e.Id).ToList();
                 foreach (var id in ids)
                     view.SetElementOverrides(id, empty);
-                // Also unhide in case a previous run hid them
-                try { view.UnhideElements(ids); } catch { /* not hidden */ }
+                // Also unhide in case a previous run hid them; only what can be hidden can be unhidden.
+                try { view.UnhideElements(matched.Where(e => e.CanBeHidden(view)).Select(e => e.Id).ToList()); } catch { /* none can be hidden */ }
                 affected = ids.Count;
             }
             else

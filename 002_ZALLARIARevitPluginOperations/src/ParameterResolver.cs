@@ -410,7 +410,8 @@ namespace ZALLARIA.RevitPlugin.Operations
                     if (src._param.StorageType == StorageType.Integer)
                         _param.Set(src._param.AsInteger());
                     else if (src._param.StorageType == StorageType.Double)
-                        _param.Set((int)Math.Round(src._param.AsDouble()));
+                        // A length copies as its millimetres, the value Display shows.
+                        _param.Set((int)Math.Round(src.Kind == ParamKind.Length ? Units.InternalToMm(src._param.AsDouble()) : src._param.AsDouble()));
                     else
                         return "cannot copy a non-numeric source into an integer parameter";
                     return null;
@@ -421,7 +422,9 @@ namespace ZALLARIA.RevitPlugin.Operations
                     if (src._param.StorageType == StorageType.Double)
                         _param.Set(src._param.AsDouble());
                     else if (src._param.StorageType == StorageType.Integer)
-                        _param.Set((double)src._param.AsInteger());
+                        // The integer is read as TrySet reads a number: mm for a length, degrees
+                        // for an angle.
+                        return TrySet(src.Display(), null);
                     else
                         return "cannot copy a non-numeric source into a numeric parameter";
                     return null;

@@ -33,7 +33,16 @@ namespace ZALLARIA.RevitPlugin.Operations
                 .OrderByDescending(g => g.Count())
                 .ToDictionary(g => g.Key, g => g.Count());
 
+            // The sample is read before the purge: a deleted element can no longer be read.
+            var sample = unused.Take(maxResults).Select(e => new
+            {
+                id = RevitCompat.IdStr(e.Id),
+                category = e.Category?.Name ?? "(no category)",
+                name = e.Name,
+            }).ToList();
+
             int purged = 0;
+            string stoppedBy = null;
             if (commit && unused.Count > 0)
             {
                 // Purge can cascade (deleting a type can orphan further things),
@@ -55,10 +64,11 @@ namespace ZALLARIA.RevitPlugin.Operations
                         // purgeable_count.
                         purged += toPurge.Count;
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // The batch hit an element that can't be removed; stop
-                        // and commit what the earlier passes removed.
+                        // The batch hit an element that can't be removed; stop,
+                        // commit what the earlier passes removed and say why.
+                        stoppedBy = ex.Message;
                         break;
                     }
                     toPurge = doc.GetUnusedElements(new HashSet<ElementId>()).ToList();
@@ -73,13 +83,10 @@ namespace ZALLARIA.RevitPlugin.Operations
                 ["purgeable_count"] = unused.Count,
                 ["affected"] = commit ? purged : unused.Count,
                 ["by_category"] = byCategory,
-                ["sample"] = unused.Take(maxResults).Select(e => new
-                {
-                    id = RevitCompat.IdStr(e.Id),
-                    category = e.Category?.Name ?? "(no category)",
-                    name = e.Name,
-                }).ToList(),
+                ["sample"] = sample,
             };
+            if (stoppedBy != null)
+                result["stopped_early"] = stoppedBy;
             if (!commit)
                 result["note"] = $"Preview only — {unused.Count} unused element(s) can be purged. Re-call with commit:true.";
             return result;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZALLARIA.Shared.Helpers;
@@ -98,7 +99,7 @@ public class UpdateParametersOperation : IRevitOperation
                 // Only a literal "mm" suffix is stripped, and the unit argument alone decides the
                 // conversion. "250mm" with unit "mm" gives about 0.82 ft, while with no unit it
                 // stays 250.
-                if (double.TryParse(value.Replace("mm", "").Trim(), out double doubleVal))
+                if (double.TryParse(value.Replace("mm", "").Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleVal))
                 {
                     double internalVal = ConvertToInternalUnits(doubleVal, unit);
                     param.Set(internalVal);

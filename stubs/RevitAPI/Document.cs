@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
             if (el == null) throw new ArgumentException("The element does not exist in the document.");
             if (!el.Deletable) throw new ArgumentException("The element " + id + " cannot be deleted.");
             Drop(el);
-            foreach (var e in gone) Items.Remove(e);
+            foreach (var e in gone) { Items.Remove(e); e.Gone = true; }
             foreach (var e in Items) e.Forget(gone);
             Touch();
             return gone.Select(e => e.Id).ToList();
@@ -152,4 +152,5 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.Exceptions
 {
     public class ModificationOutsideTransactionException : InvalidOperationException { public ModificationOutsideTransactionException(string m) : base(m) { } }
+    public class InvalidObjectException : InvalidOperationException { public InvalidObjectException(string m) : base(m) { } }
 }

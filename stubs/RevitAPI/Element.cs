@@ -8,12 +8,12 @@ namespace Autodesk.Revit.DB
         internal ElementId TypeIdV = ElementId.InvalidElementId, LevelIdV = ElementId.InvalidElementId, OwnerView = ElementId.InvalidElementId, HostId, GroupIdV = ElementId.InvalidElementId;
         internal List<Parameter> Params = new();
         internal ElementId OptionId = ElementId.InvalidElementId;
-        internal bool Deletable = true;
+        internal bool Deletable = true, Gone;
         public ElementId Id { get; internal set; }
         public Document Document => Doc;
         public string UniqueId => Uid;
         public virtual string Name { get => NameV ?? ""; set { Doc?.Guard(); NameV = value; } }
-        public Category Category => Category.Of(Cat);
+        public Category Category => Gone ? throw new Exceptions.InvalidObjectException("The element has been deleted.") : Category.Of(Cat);
         public Location Location { get; internal set; }
         public ElementId LevelId => LevelIdV;
         public bool Pinned { get; set; }

@@ -146,6 +146,8 @@ namespace Autodesk.Revit.DB
         public static ViewSection CreateSection(Document doc, ElementId viewFamilyTypeId, BoundingBoxXYZ box)
         {
             if (doc.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.Section }) throw new ArgumentException("The type is not a section type.");
+            var f = box.Transform;
+            if (!f.BasisX.CrossProduct(f.BasisY).IsAlmostEqualTo(f.BasisZ)) throw new ArgumentException("The section box's frame is not right-handed.");
             return doc.Add(new ViewSection { VT = ViewType.Section, TypeIdV = viewFamilyTypeId, NameV = Unique(doc, "Section 1"), Crop = box, CropOn = true, Origin = box.Transform.Origin, ViewDirection = box.Transform.BasisZ, RightDirection = box.Transform.BasisX, UpDirection = box.Transform.BasisY });
         }
         internal override bool ShowsModel(Element e) => e.Category?.CategoryType == CategoryType.Model || e is Level || e is Grid;

@@ -22,7 +22,7 @@ public class ReadOperationTests
         Ids(Run("place_family", new { commit = true, family_name = "Desk", type_name = "1525 x 762mm", level = "Level 1", points = at.Select(p => new { p.x, p.y, z = 0 }) }));
     static string[] Strs(JToken t, string key) => t.Select(x => (string)x[key]!).ToArray();
     /// <summary>What the host's file holds that no add-in operation makes (design options, CAD imports, loaded families).</summary>
-    static T Seed<T>(Document d, T e) where T : Element { d.Loading = true; try { return d.Add(e); } finally { d.Loading = false; } }
+    internal static T Seed<T>(Document d, T e) where T : Element { d.Loading = true; try { return d.Add(e); } finally { d.Loading = false; } }
 
     /// <summary>
     /// A 10 x 6 m room of four 200 mm walls, 3 m high, a fifth wall overlapping the south one

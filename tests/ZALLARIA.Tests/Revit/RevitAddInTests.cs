@@ -36,6 +36,10 @@ public class RevitAddInTests
     {
         await using var bridge = await Loopback.StartAsync(7432);
         using var revit = new RevitSession();
+        // A page in the user's browser may post here too; what it sends carries its origin, and is refused.
+        var page = new HttpRequestMessage(HttpMethod.Post, "/execute") { Content = new StringContent("{\"action\":\"create_levels\",\"parameters\":{\"name\":\"L9\",\"elevation\":9000,\"commit\":true}}") };
+        page.Headers.Add("Origin", "http://page.example");
+        Assert.Equal(HttpStatusCode.Forbidden, (await revit.Http.SendAsync(page)).StatusCode);
 
         var (_, levels) = await revit.ExecuteAsync("get_levels");
         Assert.Equal(new[] { "Level 1", "Level 2" }, levels["levels"]!.Select(l => (string?)l["name"]));

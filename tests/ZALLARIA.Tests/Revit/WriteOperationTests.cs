@@ -1,3 +1,4 @@
+using System.Globalization;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -148,9 +149,16 @@ public class WriteOperationTests
         var wall = Box()[0];
         var desks = Ids(Run("place_family", new { family_name = "Desk", level = "Level 1", commit = true, points = new[] { new { x = 1000, y = 1000 }, new { x = 3000, y = 1000 } } }));
 
-        var up = Run("update_parameters", new { updates = new[] { new { element_id = wall, parameter_name = "Comments", value = "north", unit = "" }, new { element_id = wall, parameter_name = "Unconnected Height", value = "2.5", unit = "m" } } });
-        Assert.Equal((2, 0), ((int)up["updated"]!, (int)up["failed"]!));
-        Assert.Equal(("north", "8.2021"), (Param(wall, "Comments"), Param(wall, "Unconnected Height")));
+        // On a machine whose numbers use a decimal comma, the request's "2.5" still reads as 2.5.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var up = Run("update_parameters", new { updates = new[] { new { element_id = wall, parameter_name = "Comments", value = "north", unit = "" }, new { element_id = wall, parameter_name = "Unconnected Height", value = "2.5", unit = "m" } } });
+            Assert.Equal((2, 0), ((int)up["updated"]!, (int)up["failed"]!));
+            Assert.Equal(("north", "8.2021"), (Param(wall, "Comments"), Param(wall, "Unconnected Height")));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         var set = new { category = "furniture", mutation = "set_parameter", parameter = "Comments", value = "desk" };
         Assert.Equal(2, (int)Run("modify_elements", set)["affected"]!);
@@ -176,6 +184,13 @@ public class WriteOperationTests
         Assert.True((bool)Run("create_project_parameter", new { pp.name, pp.categories, commit = true })["success"]!);
         Assert.Equal((1, "EI60"), ((int)Run("update_parameters", new { updates = new[] { new { element_id = wall, parameter_name = "Fire Rating", value = "EI60" } } })["updated"]!, Param(wall, "Fire Rating")));
         Assert.Null(Param(desks[0], "Fire Rating"));
+
+        // Copies between a length and an integer go through the shown value: 6000 mm is 6000.
+        Run("create_project_parameter", new { name = "Count", type = "integer", categories = new[] { "walls" }, commit = true });
+        Run("create_project_parameter", new { name = "Span", type = "length", categories = new[] { "walls" }, commit = true });
+        Run("modify_elements", new { element_ids = new[] { wall }, mutation = "copy_parameter", from_parameter = "Length", parameter = "Count", commit = true });
+        Run("modify_elements", new { element_ids = new[] { wall }, mutation = "copy_parameter", from_parameter = "Count", parameter = "Span", commit = true });
+        Assert.Equal(("6000", "19.6850"), (Param(wall, "Count"), Param(wall, "Span")));
     }
 
     [Fact]
@@ -211,7 +226,7 @@ public class WriteOperationTests
     [Fact]
     public void Types_flips_pins_groups_and_worksets_change_on_commit()
     {
-        _ = new RevitModel();
+        var m = new RevitModel();
         var walls = Box();
         var desk = Ids(Run("place_family", new { family_name = "Desk", x = 1000, y = 1000, level = "Level 1", commit = true }))[0];
         var door = (string)Run("place_hosted_family", new { family_name = "Single-Flush", host_id = walls[0], commit = true })["created"]![0]!["element_id"]!;
@@ -220,6 +235,12 @@ public class WriteOperationTests
         Assert.Equal("Generic - 200mm", (string?)change["sample"]![0]!["from"]);
         var byType = Query("walls")["summary"]!["by_type"]!;
         Assert.Equal((3, 1), ((int)byType["Generic - 200mm"]!, (int)byType["Interior - 100mm Partition"]!));
+        // A type of the same name in another family is another type: the desk switches to the first one found.
+        var desk2 = ReadOperationTests.Seed(m.Doc, new Family { NameV = "Desk 2" });
+        ReadOperationTests.Seed(m.Doc, new FamilySymbol { NameV = "1525 x 762mm", Cat = BuiltInCategory.OST_Furniture, FamilyId = desk2.Id });
+        var other = Ids(Run("place_family", new { family_name = "Desk 2", x = 3000, y = 1000, level = "Level 1", commit = true }))[0];
+        Assert.Equal(1, (int)Run("change_type", new { category = "furniture", element_ids = new[] { other }, target_type = "1525 x 762mm", commit = true })["affected"]!);
+        Assert.Equal("Desk", (string?)Run("query_elements", new { element_ids = new[] { other } })["sample"]![0]!["family_name"]);
 
         var flip = Run("flip_elements", new { element_ids = new[] { door, desk, walls[1] }, flip = "hand", commit = true });
         Assert.Equal((3, 1, door), ((int)flip["matched"]!, (int)flip["affected"]!, (string?)flip["sample"]![0]!["id"]));

@@ -195,10 +195,9 @@ namespace ZALLARIA.RevitPlugin
                         return;
                     }
                 }
-                catch
-                {
-                    await Task.Delay(2000);
-                }
+                catch { }
+                // The Bridge may be down or still starting (an error status): wait before retrying.
+                await Task.Delay(2000);
             }
             System.Console.WriteLine("[ZALLARIA] Could not register with Bridge — Bridge may not be running");
         }

@@ -87,6 +87,13 @@ namespace ZALLARIA.RevitPlugin.Server
 
                 if (path == "/execute" && method == "POST")
                 {
+                    // A page in the user's browser sends its Origin; the Bridge and other local callers send none.
+                    if (context.Request.Headers["Origin"] != null)
+                    {
+                        context.Response.StatusCode = 403;
+                        WriteJson(context, new { success = false, error = "Requests from a web page are not accepted." });
+                        return;
+                    }
                     string body = await ReadBody(context.Request);
                     var request = JsonConvert.DeserializeObject<ExecuteRequest>(body);
                     var result = await _dispatcher.DispatchAsync(request);
