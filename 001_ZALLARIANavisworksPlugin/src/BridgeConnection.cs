@@ -95,8 +95,9 @@ namespace ZALLARIA.NavisworksPlugin
                     catch
                     {
                         SetStatus("Waiting for Bridge...", Color.Orange);
-                        await Task.Delay(2000);
                     }
+                    // The Bridge may be down or still starting (an error status): wait before retrying.
+                    await Task.Delay(2000);
                 }
             }
             catch (Exception ex)

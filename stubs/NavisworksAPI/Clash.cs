@@ -29,10 +29,27 @@ namespace Autodesk.Navisworks.Api.Clash
     {
         public ClashTestsData Value { get; } = new ClashTestsData();
 
-        public void TestsAddCopy(GroupItem parent, SavedItem item) => parent.Children.Add(item.Copy());
+        public void TestsAddCopy(GroupItem parent, SavedItem item) { var c = item.Copy(); c.SetReadOnly(true); parent.Children.Add(c); }
         public void TestsRemoveAt(GroupItem parent, int index) => parent.Children.RemoveAt(index);
         public SavedItemReference CreateReference(SavedItem item) => new SavedItemReference(item);
         public SavedItem ResolveReference(SavedItemReference reference) => reference.Item;
+
+        /// <summary>Gives the document's test the name, type, tolerance and selections of the edited copy.</summary>
+        public void TestsEditTestFromCopy(ClashTest test, ClashTest copy)
+        {
+            test.DisplayName = copy.DisplayName;
+            test.TestType = copy.TestType;
+            test.Tolerance = copy.Tolerance;
+            test.SelectionA = copy.SelectionA.Copy();
+            test.SelectionB = copy.SelectionB.Copy();
+            test.SetReadOnly(true);
+        }
+
+        public void TestsEditResultStatus(IClashResult result, ClashResultStatus status)
+        {
+            if (result is ClashResult r) r.StatusV = status;
+            else if (result is ClashResultGroup g) g.StatusV = status;
+        }
 
         public void TestsRunAllTests()
         {
@@ -55,6 +72,7 @@ namespace Autodesk.Navisworks.Api.Clash
                     if (distance == null) continue;
                     test.Children.Add(new ClashResult
                     {
+                        ReadOnly = true,
                         DisplayName = "Clash" + (test.Children.Count + 1),
                         Guid = Guid.NewGuid(),
                         Item1 = a,
@@ -104,8 +122,14 @@ namespace Autodesk.Navisworks.Api.Clash
         public ClashTestType TestType { get; set; }
         public double Tolerance { get; set; }
         public ClashTestStatus Status { get; internal set; }
-        public ClashSelection SelectionA { get; private set; } = new ClashSelection();
-        public ClashSelection SelectionB { get; private set; } = new ClashSelection();
+        public ClashSelection SelectionA { get; internal set; } = new ClashSelection();
+        public ClashSelection SelectionB { get; internal set; } = new ClashSelection();
+
+        internal override void SetReadOnly(bool on)
+        {
+            base.SetReadOnly(on);
+            SelectionA.Selection.ReadOnly = SelectionB.Selection.ReadOnly = on;
+        }
 
         internal override SavedItem Copy()
         {
@@ -116,15 +140,23 @@ namespace Autodesk.Navisworks.Api.Clash
         }
     }
 
-    public class ClashResultGroup : GroupItem
+    /// <summary>A clash result or a group of them: what carries a status.</summary>
+    public interface IClashResult
     {
-        public ClashResultStatus Status { get; set; }
+        ClashResultStatus Status { get; }
     }
 
-    public class ClashResult : SavedItem
+    public class ClashResultGroup : GroupItem, IClashResult
     {
+        internal ClashResultStatus StatusV;
+        public ClashResultStatus Status { get => StatusV; set { Check(ReadOnly); StatusV = value; } }
+    }
+
+    public class ClashResult : SavedItem, IClashResult
+    {
+        internal ClashResultStatus StatusV;
         public Guid Guid { get; internal set; }
-        public ClashResultStatus Status { get; set; }
+        public ClashResultStatus Status { get => StatusV; set { Check(ReadOnly); StatusV = value; } }
         public string Priority { get; set; }
         public double Distance { get; internal set; }
         public Point3D Center { get; internal set; }

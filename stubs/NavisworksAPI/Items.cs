@@ -60,7 +60,8 @@ namespace Autodesk.Navisworks.Api
     {
         public ModelItemCollection() { }
         public ModelItemCollection(IEnumerable<ModelItem> items) : base(items) { }
-        public void CopyFrom(IEnumerable<ModelItem> items) { var copy = items.ToList(); Clear(); AddRange(copy); }
+        internal bool ReadOnly;
+        public void CopyFrom(IEnumerable<ModelItem> items) { SavedItem.Check(ReadOnly); var copy = items.ToList(); Clear(); AddRange(copy); }
     }
 
     public class PropertyCategory
@@ -108,8 +109,8 @@ namespace Autodesk.Navisworks.Api
         }
     }
 
-    /// <summary>A property found by category and property display name, optionally whose value matches
-    /// a pattern where * stands for any text, ignoring case.</summary>
+    /// <summary>A property found by category and property display name, optionally whose value equals a
+    /// given one or matches a pattern where * stands for any text, ignoring case.</summary>
     public class SearchCondition
     {
         private readonly string _category, _property;
@@ -119,8 +120,12 @@ namespace Autodesk.Navisworks.Api
 
         public static SearchCondition HasPropertyByDisplayName(string category, string property) => new SearchCondition(category, property, null);
 
-        public SearchCondition EqualValue(VariantData value) => new SearchCondition(_category, _property,
-            new Regex("^" + Regex.Escape(value.ToDisplayString() ?? "").Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline));
+        public SearchCondition EqualValue(VariantData value) => Pattern(Regex.Escape(value.ToDisplayString() ?? ""));
+
+        public SearchCondition DisplayStringWildcard(string pattern) => Pattern(Regex.Escape(pattern ?? "").Replace(@"\*", ".*"));
+
+        private SearchCondition Pattern(string regex) => new SearchCondition(_category, _property,
+            new Regex("^" + regex + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline));
 
         internal bool Matches(ModelItem item) => item.PropertyCategories
             .Where(c => string.Equals(c.DisplayName, _category, StringComparison.OrdinalIgnoreCase))
@@ -133,6 +138,13 @@ namespace Autodesk.Navisworks.Api
     {
         public string DisplayName { get; set; }
         internal virtual SavedItem Copy() => (SavedItem)MemberwiseClone();
+        /// <summary>A copy the caller owns and may edit, for the document's edit methods.</summary>
+        public SavedItem CreateCopy() { var c = Copy(); c.SetReadOnly(false); return c; }
+
+        /// <summary>What the document holds is read-only: it changes only through the document's edit methods.</summary>
+        internal bool ReadOnly;
+        internal virtual void SetReadOnly(bool on) => ReadOnly = on;
+        internal static void Check(bool readOnly) { if (readOnly) throw new InvalidOperationException("The object is read-only; edit it through the document."); }
     }
 
     public class GroupItem : SavedItem
@@ -145,6 +157,8 @@ namespace Autodesk.Navisworks.Api
             g.Children = Children.Select(c => c.Copy()).ToList();
             return g;
         }
+
+        internal override void SetReadOnly(bool on) { base.SetReadOnly(on); foreach (var c in Children) c.SetReadOnly(on); }
     }
 
     public class FolderItem : GroupItem { }

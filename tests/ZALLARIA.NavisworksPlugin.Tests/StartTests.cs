@@ -73,6 +73,12 @@ namespace ZALLARIA.NavisworksPlugin.Tests
             Assert.Equal(500, code);
             Assert.Contains("Unknown Navisworks action: 'no_such'. Available: health_check, get_document_info", (string)info["error"]);
 
+            // A page in the user's browser may post here too; what it sends carries its origin, and is refused.
+            var page = new HttpRequestMessage(HttpMethod.Post, "http://localhost:7434/execute") { Content = new StringContent("{\"action\":\"select_all\",\"parameters\":{}}") };
+            page.Headers.Add("Origin", "http://page.example");
+            Assert.Equal(403, (int)(await _http.SendAsync(page)).StatusCode);
+            Assert.Empty(Nw.Run("get_current_selection")["items"]);
+
             NwApp.ActiveDocument = null;
             Assert.Equal("No active Navisworks document", (string)(await Post("{\"action\":\"get_document_info\",\"parameters\":{}}")).Item2["error"]);
         }

@@ -122,7 +122,8 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (string.IsNullOrEmpty(testName)) throw new ArgumentException("test_name is required");
             if (string.IsNullOrEmpty(groupName)) throw new ArgumentException("group_name is required");
 
-            ClashTest test = NavisworksHelpers.FindClashTestByName(doc.GetClash(), testName);
+            DocumentClash testsData = doc.GetClash();
+            ClashTest test = NavisworksHelpers.FindClashTestByName(testsData, testName);
             if (test == null) throw new InvalidOperationException($"Test '{testName}' not found");
 
             ClashResultGroup group = null;
@@ -139,11 +140,12 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (!Enum.TryParse(statusStr, true, out ClashResultStatus status))
                 return new { error = $"Invalid status '{statusStr}'", validValues = new[] { "New", "Active", "Reviewed", "Approved", "Resolved" } };
 
-            group.Status = status;
+            // The document's group and results are read-only: their status changes through the document.
+            testsData.TestsData.TestsEditResultStatus(group, status);
             foreach (SavedItem child in group.Children)
             {
                 if (child is ClashResult result)
-                    result.Status = status;
+                    testsData.TestsData.TestsEditResultStatus(result, status);
             }
 
             return new { applied = true, test = testName, group = groupName, status = statusStr };

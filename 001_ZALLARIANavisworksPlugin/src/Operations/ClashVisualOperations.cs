@@ -239,10 +239,13 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (match == null)
                 throw new InvalidOperationException($"Clash test '{testName}' not found");
             var test = (ClashTest)clashDoc.TestsData.ResolveReference(match);
-            // Only the sides supplied are overwritten; an omitted side keeps its existing
+            // The document's test is read-only: the edit goes on a copy, which the document then
+            // takes. Only the sides supplied are overwritten; an omitted side keeps its existing
             // selection.
-            if (setA != null) test.SelectionA.Selection.CopyFrom(setA);
-            if (setB != null) test.SelectionB.Selection.CopyFrom(setB);
+            var copy = (ClashTest)test.CreateCopy();
+            if (setA != null) copy.SelectionA.Selection.CopyFrom(setA);
+            if (setB != null) copy.SelectionB.Selection.CopyFrom(setB);
+            clashDoc.TestsData.TestsEditTestFromCopy(test, copy);
             return new
             {
                 name = testName,

@@ -101,11 +101,11 @@ namespace ZALLARIA.NavisworksPlugin.Operations
                 case "~":
                     // The value is wrapped in asterisks, e.g. "Duct" becomes "*Duct*". startsWith
                     // gives "Duct*" and endsWith gives "*Duct".
-                    return cond.EqualValue(VariantData.FromDisplayString("*" + value + "*"));
+                    return cond.DisplayStringWildcard("*" + value + "*");
                 case "startswith":
-                    return cond.EqualValue(VariantData.FromDisplayString(value + "*"));
+                    return cond.DisplayStringWildcard(value + "*");
                 case "endswith":
-                    return cond.EqualValue(VariantData.FromDisplayString("*" + value));
+                    return cond.DisplayStringWildcard("*" + value);
                 default:
                     throw new ArgumentException($"Unknown operator '{op}'. Use equals, contains, startsWith, endsWith.");
             }

@@ -11,8 +11,8 @@ namespace ZALLARIA.NavisworksPlugin.Operations
     //
     // Kept narrowly scoped so the no-geometry-deletion guarantee holds:
     //
-    //   * Iterates the requested GUID set once and writes the Status /
-    //     Priority properties onto each matching ClashResult.
+    //   * Iterates the requested GUID set once and sets the Status (through
+    //     the document) and the Priority of each matching ClashResult.
     //   * NEVER touches model items and never removes anything.
     // ------------------------------------------------------------------
     public class SetClashResultsOperation : INavisworksOperation
@@ -48,8 +48,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             var errors = new List<string>();
 
             // Walk every clash test, find results whose GUID matches, and
-            // patch the (well-known) Status / Priority properties when
-            // present.
+            // set their status, and their Priority property when present.
             foreach (var test in NavisworksHelpers.EnumerateClashTests(clashDoc.TestsData.Value.TestsRoot))
             {
                 // Stops scanning further tests once every requested GUID has been applied.
@@ -72,7 +71,9 @@ namespace ZALLARIA.NavisworksPlugin.Operations
                                 // values outside the named statuses can get through; bad names
                                 // throw and are recorded below.
                                 var statusEnum = Enum.Parse(typeof(ClashResultStatus), statusS, ignoreCase: true);
-                                if (NavisworksHelpers.SafeSet(r, "Status", statusEnum)) statusSet++;
+                                // The document's result is read-only: its status changes through the document.
+                                clashDoc.TestsData.TestsEditResultStatus(r, (ClashResultStatus)statusEnum);
+                                statusSet++;
                             }
                             catch (Exception ex)
                             {

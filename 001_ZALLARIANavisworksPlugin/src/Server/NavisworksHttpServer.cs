@@ -83,6 +83,12 @@ namespace ZALLARIA.NavisworksPlugin.Server
 
                 if (path == "/execute" && ctx.Request.HttpMethod == "POST")
                 {
+                    // A page in the user's browser sends its Origin; the Bridge and other local callers send none.
+                    if (ctx.Request.Headers["Origin"] != null)
+                    {
+                        Write(ctx, 403, new { error = "Requests from a web page are not accepted." });
+                        return;
+                    }
                     var body = ReadBody(ctx.Request);
                     var request = JsonConvert.DeserializeObject<ExecuteRequest>(body);
                     object result = null;
@@ -123,7 +129,10 @@ namespace ZALLARIA.NavisworksPlugin.Server
             }
             catch (Exception ex)
             {
-                Write(ctx, 500, new { error = ex.Message });
+                // The client may be gone (or the answer half-written): then the error cannot be
+                // written either, and the connection is dropped instead of throwing on this thread.
+                try { Write(ctx, 500, new { error = ex.Message }); }
+                catch { try { ctx.Response.Abort(); } catch { } }
             }
         }
 
