@@ -4,6 +4,7 @@ using ZALLARIA.Bridge.Services;
 using ZALLARIA.Shared.Models;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ZALLARIA.Bridge.Controllers;
 
@@ -34,7 +35,7 @@ public class ExecuteController : ControllerBase
             return Ok(BridgeResponse.Failure(
                 $"{softwareName} is not connected. " +
                 $"Please open {softwareName} and ensure the ZALLARIA plugin is active.",
-                retryable: false));
+                connected: false, retryable: false));
         }
 
         try
@@ -57,6 +58,11 @@ public class ExecuteController : ControllerBase
             var resultData = JsonConvert.DeserializeObject<object>(responseJson);
 
             _registry.UpdateLastSeen(request.Target);
+            // An error status (an unknown action, a failed operation) is the plugin's failure, not a result.
+            if (!response.IsSuccessStatusCode)
+                return Ok(BridgeResponse.Failure(
+                    $"{request.Target} failed ({(int)response.StatusCode}): {(resultData as JObject)?["error"] ?? responseJson}",
+                    retryable: false));
             return Ok(BridgeResponse.Success(resultData, request.Action));
         }
         catch (HttpRequestException)
@@ -65,7 +71,7 @@ public class ExecuteController : ControllerBase
             _registry.Unregister(request.Target);
             return Ok(BridgeResponse.Failure(
                 $"Lost connection to {request.Target}. The application may have closed unexpectedly.",
-                retryable: false));
+                connected: false, retryable: false));
         }
         catch (TaskCanceledException)
         {

@@ -22,10 +22,12 @@ public class McpController : ControllerBase
     private readonly PluginRegistry _registry;
     private readonly System.Net.Http.HttpClient _http;
 
-    public McpController(PluginRegistry registry)
+    public McpController(PluginRegistry registry, IHttpClientFactory httpFactory)
     {
         _registry = registry;
-        _http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        // The factory's pooled handlers are reused across requests, so each call does not open new sockets.
+        _http = httpFactory.CreateClient();
+        _http.Timeout = TimeSpan.FromSeconds(60);
     }
 
     [HttpPost]

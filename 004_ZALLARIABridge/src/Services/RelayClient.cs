@@ -84,7 +84,8 @@ public class RelayClient : IDisposable
     private async Task ConnectAndListenAsync(CancellationToken ct)
     {
         using var ws = new ClientWebSocket();
-        ws.Options.SetRequestHeader("Authorization", $"Bearer {_auth.GetToken()}");
+        var token = _auth.GetToken();
+        ws.Options.SetRequestHeader("Authorization", $"Bearer {token}");
         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);
         await ws.ConnectAsync(new Uri(ZallariaUrls.RelayWsEndpoint), ct);
         _ws = ws;
@@ -109,6 +110,12 @@ public class RelayClient : IDisposable
             } while (!result.EndOfMessage);
 
             var text = sb.ToString();
+            // A disconnect or a new pairing ends this socket: what comes on it is the old session's.
+            if (_auth.GetToken() != token)
+            {
+                ws.Abort();
+                return;
+            }
             // Fire and forget per-command so a slow plugin doesn't block the next one.
             _ = HandleMessageAsync(ws, text, ct);
         }
@@ -169,7 +176,11 @@ public class RelayClient : IDisposable
         var body = await resp.Content.ReadAsStringAsync();
 
         _registry.UpdateLastSeen(name);
-        return JsonConvert.DeserializeObject<object>(body) ?? new { };
+        var data = JsonConvert.DeserializeObject<object>(body);
+        // An error status is the plugin's failure: it goes back as an error, not as data.
+        if (!resp.IsSuccessStatusCode)
+            throw new Exception($"{name} failed ({(int)resp.StatusCode}): {(data as JObject)?["error"] ?? body}");
+        return data ?? new { };
     }
 
     private async Task SendAsync(ClientWebSocket ws, string text, CancellationToken ct)

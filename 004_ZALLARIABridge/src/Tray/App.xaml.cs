@@ -56,9 +56,10 @@ public partial class App : Application
         _trayIcon.TrayMouseDoubleClick += (s, ev) => ShowMainWindow();
         BuildTrayMenu();
 
-        // This must be subscribed before any update is ready; an earlier event would be missed,
-        // since the check began in Main before the tray existed.
+        // The check began in Main before the tray existed, so an update may already be ready: its
+        // event was missed, and UpdateReady says so.
         _updateService.UpdateReadyChanged += OnUpdateReady;
+        if (_updateService.UpdateReady) OnUpdateReady();
 
         // Status refresh timer (every 2s)
         _statusTimer = new System.Windows.Threading.DispatcherTimer

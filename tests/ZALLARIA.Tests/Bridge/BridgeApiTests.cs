@@ -97,6 +97,12 @@ public class BridgeApiTests
         Assert.Equal("find_items", (string?)resp["action"]);
         Assert.True((bool)resp["connected"]!);
         Assert.Null((string?)resp["error"]);
+
+        // An error status from the plug-in is a failure, not a result.
+        plugin.Handler = async ctx => { ctx.Response.StatusCode = 500; await ctx.Response.WriteAsync("{\"error\":\"No active Navisworks document\"}"); };
+        var failed = await BridgeApi.ReadAsync(await api.PostJsonAsync("/bridge/execute", new { target = "navisworks", action = "find_items" }));
+        Assert.Contains("No active Navisworks document", (string?)failed["error"]);
+        Assert.Null((string?)failed["result"]);
     }
 
     [Fact]
@@ -108,11 +114,13 @@ public class BridgeApiTests
         var missing = await BridgeApi.ReadAsync(await api.PostJsonAsync("/bridge/execute", new { target = "revit", action = "get_levels" }));
         Assert.StartsWith("Revit is not connected.", (string?)missing["error"]);
         Assert.False((bool)missing["retryable"]!);
+        Assert.False((bool)missing["connected"]!);
 
         await api.PostJsonAsync("/plugins/register", Registration("navisworks", 1));
         var lost = await BridgeApi.ReadAsync(await api.PostJsonAsync("/bridge/execute", new { target = "navisworks", action = "x" }));
         Assert.StartsWith("Lost connection to navisworks.", (string?)lost["error"]);
         Assert.False((bool)lost["retryable"]!);
+        Assert.False((bool)lost["connected"]!);
         Assert.False(api.Get<PluginRegistry>().IsConnected("navisworks"));
     }
 

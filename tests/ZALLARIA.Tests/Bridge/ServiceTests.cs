@@ -82,12 +82,24 @@ public class ServiceTests
             Assert.True((bool)error["payload"]!["isError"]!);
             Assert.StartsWith("Navisworks is not connected.", (string?)error["payload"]!["error"]);
 
+            revit.Handler = async ctx => { ctx.Response.StatusCode = 500; await ctx.Response.WriteAsync("{\"error\":\"Unknown action\"}"); };
+            await SendAsync(ws, new { type = "request", id = "r3", action = "make_coffee" });
+            var failed = await ReceiveAsync(ws);
+            Assert.True((bool)failed["payload"]!["isError"]!);
+            Assert.Contains("Unknown action", (string?)failed["payload"]!["error"]);
+
             var closed = Stopwatch.StartNew();
             await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default);
             done.SetResult();
-            var (_, again) = await sockets.Reader.ReadAsync(new CancellationTokenSource(5000).Token);
+            var (ws2, again) = await sockets.Reader.ReadAsync(new CancellationTokenSource(5000).Token);
             Assert.InRange(closed.Elapsed.TotalSeconds, 0.9, 3); // back-off: 1 s after a connection that opened
             Assert.Equal(new[] { "Bearer tok-relay", "Bearer tok-relay" }, WebApp.Server.Hits.Where(h => h.Path == "/connect").Select(h => h.Auth));
+
+            // Once the user disconnects, what comes on the old session's socket is not run: the socket ends.
+            api.Get<ConnectionService>().Disconnect();
+            await SendAsync(ws2, new { type = "request", id = "r4", action = "get_levels" });
+            await Assert.ThrowsAnyAsync<WebSocketException>(() => ReceiveAsync(ws2));
+            Assert.Equal(2, revit.Hits.Count(h => h.Path == "/execute"));
 
             stop.Cancel();
             again.SetResult();
