@@ -95,16 +95,16 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             var offset = NavisworksHelpers.GetInt(parameters, "offset", 0);
             var limit = NavisworksHelpers.GetInt(parameters, "limit", 200);
 
-            var doc2 = doc.GetClash();
+            var clashDoc = doc.GetClash();
             // Resolve the saved test ref first via TestsData.
             SavedItemReference testRef = null;
             // Same first-match, case-insensitive, root-level-only lookup as the other clash
             // operations.
-            foreach (SavedItem child in ((GroupItem)doc2.TestsData.Value.TestsRoot).Children)
+            foreach (SavedItem child in ((GroupItem)clashDoc.TestsData.Value.TestsRoot).Children)
             {
                 if (child is ClashTest t && String.Equals(t.DisplayName, testName, StringComparison.OrdinalIgnoreCase))
                 {
-                    testRef = doc2.TestsData.CreateReference(child);
+                    testRef = clashDoc.TestsData.CreateReference(child);
                     break;
                 }
             }
@@ -115,7 +115,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             // ``budget_ms`` lets the caller cap how long we spend building
             // records for the requested page.  Default 10 s.
             var budgetMs = NavisworksHelpers.GetInt(parameters, "budget_ms", 10_000);
-            var test = (ClashTest)doc2.TestsData.ResolveReference(testRef);
+            var test = (ClashTest)clashDoc.TestsData.ResolveReference(testRef);
 
             // Status is captured before the walk, so it reflects the test as it was when the
             // request started.
