@@ -16,14 +16,14 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (string.IsNullOrEmpty(testName)) throw new ArgumentException("test_name is required");
             if (string.IsNullOrEmpty(groupName)) throw new ArgumentException("group_name is required");
 
-            DocumentClash testsData = doc.GetClash();
-            ClashTest test = NavisworksHelpers.FindClashTestByName(testsData, testName);
+            DocumentClash clashDoc = doc.GetClash();
+            ClashTest test = NavisworksHelpers.FindClashTestByName(clashDoc, testName);
             if (test == null) throw new InvalidOperationException($"Test '{testName}' not found");
 
             var newGroup = new ClashResultGroup() { DisplayName = groupName };
-            SavedItemReference testRef = testsData.TestsData.CreateReference(test);
-            ClashTest liveTest = (ClashTest)testsData.TestsData.ResolveReference(testRef);
-            testsData.TestsData.TestsAddCopy(liveTest, newGroup);
+            SavedItemReference testRef = clashDoc.TestsData.CreateReference(test);
+            ClashTest liveTest = (ClashTest)clashDoc.TestsData.ResolveReference(testRef);
+            clashDoc.TestsData.TestsAddCopy(liveTest, newGroup);
             return new { test = testName, group = groupName, created = true };
         }
     }
@@ -67,8 +67,8 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (string.IsNullOrEmpty(testName)) throw new ArgumentException("test_name is required");
             if (string.IsNullOrEmpty(groupName)) throw new ArgumentException("group_name is required");
 
-            DocumentClash testsData = doc.GetClash();
-            ClashTest test = NavisworksHelpers.FindClashTestByName(testsData, testName);
+            DocumentClash clashDoc = doc.GetClash();
+            ClashTest test = NavisworksHelpers.FindClashTestByName(clashDoc, testName);
             if (test == null) throw new InvalidOperationException($"Test '{testName}' not found");
 
             ClashResultGroup group = null;
@@ -91,12 +91,12 @@ namespace ZALLARIA.NavisworksPlugin.Operations
 
             int moved = 0, index = 0;
             var originals = new List<int>();
-            SavedItemReference testRef = testsData.TestsData.CreateReference(test);
-            foreach (SavedItem child in ((ClashTest)testsData.TestsData.ResolveReference(testRef)).Children)
+            SavedItemReference testRef = clashDoc.TestsData.CreateReference(test);
+            foreach (SavedItem child in ((ClashTest)clashDoc.TestsData.ResolveReference(testRef)).Children)
             {
                 if (child is ClashResult result && clashNames.Contains(result.DisplayName))
                 {
-                    testsData.TestsData.TestsAddCopy(group, result);
+                    clashDoc.TestsData.TestsAddCopy(group, result);
                     originals.Add(index);
                     moved++;
                 }
@@ -105,7 +105,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             // The copies stand in the group now; the originals leave the test, the last first so
             // that the earlier indices still hold.
             for (int i = originals.Count - 1; i >= 0; i--)
-                testsData.TestsData.TestsRemoveAt((ClashTest)testsData.TestsData.ResolveReference(testRef), originals[i]);
+                clashDoc.TestsData.TestsRemoveAt((ClashTest)clashDoc.TestsData.ResolveReference(testRef), originals[i]);
 
             return new { test = testName, group = groupName, addedCount = moved };
         }
@@ -122,8 +122,8 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (string.IsNullOrEmpty(testName)) throw new ArgumentException("test_name is required");
             if (string.IsNullOrEmpty(groupName)) throw new ArgumentException("group_name is required");
 
-            DocumentClash testsData = doc.GetClash();
-            ClashTest test = NavisworksHelpers.FindClashTestByName(testsData, testName);
+            DocumentClash clashDoc = doc.GetClash();
+            ClashTest test = NavisworksHelpers.FindClashTestByName(clashDoc, testName);
             if (test == null) throw new InvalidOperationException($"Test '{testName}' not found");
 
             ClashResultGroup group = null;
@@ -141,11 +141,11 @@ namespace ZALLARIA.NavisworksPlugin.Operations
                 return new { error = $"Invalid status '{statusStr}'", validValues = new[] { "New", "Active", "Reviewed", "Approved", "Resolved" } };
 
             // The document's group and results are read-only: their status changes through the document.
-            testsData.TestsData.TestsEditResultStatus(group, status);
+            clashDoc.TestsData.TestsEditResultStatus(group, status);
             foreach (SavedItem child in group.Children)
             {
                 if (child is ClashResult result)
-                    testsData.TestsData.TestsEditResultStatus(result, status);
+                    clashDoc.TestsData.TestsEditResultStatus(result, status);
             }
 
             return new { applied = true, test = testName, group = groupName, status = statusStr };
@@ -162,8 +162,8 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             if (string.IsNullOrEmpty(testName)) throw new ArgumentException("test_name is required");
             if (string.IsNullOrEmpty(groupName)) throw new ArgumentException("group_name is required");
 
-            DocumentClash testsData = doc.GetClash();
-            ClashTest test = NavisworksHelpers.FindClashTestByName(testsData, testName);
+            DocumentClash clashDoc = doc.GetClash();
+            ClashTest test = NavisworksHelpers.FindClashTestByName(clashDoc, testName);
             if (test == null) throw new InvalidOperationException($"Test '{testName}' not found");
 
             int groupIndex = 0;
@@ -171,7 +171,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             {
                 if (child is ClashResultGroup cgroup && string.Equals(cgroup.DisplayName, groupName, StringComparison.OrdinalIgnoreCase))
                 {
-                    testsData.TestsData.TestsRemoveAt(test, groupIndex);
+                    clashDoc.TestsData.TestsRemoveAt(test, groupIndex);
                     return new { test = testName, group = groupName, deleted = true };
                 }
                 groupIndex++;
@@ -186,9 +186,9 @@ namespace ZALLARIA.NavisworksPlugin.Operations
         public object Execute(Document doc, Dictionary<string, object> parameters)
         {
             doc = NavisworksHelpers.RequireDocument();
-            var testsData = doc.GetClash();
+            var clashDoc = doc.GetClash();
             var tests = new List<object>();
-            foreach (ClashTest test in NavisworksHelpers.EnumerateClashTests(testsData.TestsData.Value.TestsRoot))
+            foreach (ClashTest test in NavisworksHelpers.EnumerateClashTests(clashDoc.TestsData.Value.TestsRoot))
             {
                 int totalResults = 0;
                 NavisworksHelpers.CountClashResults(test, ref totalResults);
@@ -216,7 +216,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
             var selectionA = NavisworksHelpers.GetString(parameters, "selectionA", null);
             var selectionB = NavisworksHelpers.GetString(parameters, "selectionB", null);
 
-            DocumentClash testsData = doc.GetClash();
+            DocumentClash clashDoc = doc.GetClash();
             ClashTest test = new ClashTest();
             test.DisplayName = name;
             test.TestType = NavisworksHelpers.ParseClashType(typeStr);
@@ -236,7 +236,7 @@ namespace ZALLARIA.NavisworksPlugin.Operations
                 selBLen = modelItemsB.Count;
             }
 
-            testsData.TestsData.TestsAddCopy(testsData.TestsData.Value.TestsRoot, test);
+            clashDoc.TestsData.TestsAddCopy(clashDoc.TestsData.Value.TestsRoot, test);
 
             return new { created = test.DisplayName, type = test.TestType.ToString(), tolerance = test.Tolerance, selectionA = selectionA, selectionB = selectionB, selectionALength = selALen, selectionBLength = selBLen };
         }
