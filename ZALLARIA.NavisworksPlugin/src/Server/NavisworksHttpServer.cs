@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -98,7 +97,7 @@ namespace ZALLARIA.NavisworksPlugin.Server
                         try
                         {
                             var op = NavisworksOperationRouter.Route(request.Action);
-                            result = op.Execute(Autodesk.Navisworks.Api.Application.ActiveDocument, (Dictionary<string, object>)request.Parameters);
+                            result = op.Execute(Autodesk.Navisworks.Api.Application.ActiveDocument, request.Parameters);
                         }
                         catch (Exception innerEx)
                         {
