@@ -43,7 +43,7 @@ namespace ZALLARIA.RevitPlugin.Server
                 try
                 {
                     var action = OperationRouter.Route(pending.Request.Action);
-                    var result = action.Execute(uiApp, (Dictionary<string, object>)pending.Request.Parameters);
+                    var result = action.Execute(uiApp, pending.Request.Parameters);
                     pending.CompletionSource.SetResult(result);
                 }
                 catch (Exception ex)
