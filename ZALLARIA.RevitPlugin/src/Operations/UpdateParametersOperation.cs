@@ -101,8 +101,7 @@ public class UpdateParametersOperation : IRevitOperation
                 // stays 250.
                 if (double.TryParse(value.Replace("mm", "").Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleVal))
                 {
-                    double internalVal = ConvertToInternalUnits(doubleVal, unit);
-                    param.Set(internalVal);
+                    param.Set(ConvertToInternalUnits(doubleVal, unit));
                     return true;
                 }
                 return false;
