@@ -6,7 +6,7 @@ using ZALLARIA.Shared.Helpers;
 namespace ZALLARIA.RevitPlugin.Operations
 {
     /// <summary>
-    /// LLM0: runs a battery of read-only model health checks and returns a structured
+    /// Runs a battery of read-only model health checks and returns a structured
     /// report — the function-calling "tool" an LLM reaches for when asked "how healthy is
     /// the model?" Every check is read-only; the findings that are fixable say which op
     /// fixes them, so an agent can run the tour end-to-end (find → preview → commit).

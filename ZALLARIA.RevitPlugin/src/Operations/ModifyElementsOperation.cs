@@ -5,7 +5,7 @@ using ZALLARIA.Shared.Helpers;
 
 namespace ZALLARIA.RevitPlugin.Operations;
 
-// Tier A preview→commit mutator. `parameters.mutation` selects one of:
+// Preview→commit mutator. `parameters.mutation` selects one of:
 //   set_parameter | clear_parameter | find_replace | copy_parameter | renumber
 // Every mutation resolves its parameters through ParameterResolver by NAME.
 // Default is PREVIEW (nothing changes); commit:true wraps the changes in one
