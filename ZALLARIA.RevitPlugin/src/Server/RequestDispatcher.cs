@@ -42,8 +42,8 @@ namespace ZALLARIA.RevitPlugin.Server
             {
                 try
                 {
-                    var action = OperationRouter.Route(pending.Request.Action);
-                    var result = action.Execute(uiApp, pending.Request.Parameters);
+                    var operation = OperationRouter.Route(pending.Request.Action);
+                    var result = operation.Execute(uiApp, pending.Request.Parameters);
                     pending.CompletionSource.SetResult(result);
                 }
                 catch (Exception ex)
