@@ -32,7 +32,7 @@ public class ConnectionService
     public string BuildConnectUrl()
     {
         _pendingState = Guid.NewGuid().ToString("N");
-        var redirect = $"http://localhost:{7432}/pairing/callback";
+        var redirect = $"http://localhost:{Program.BridgePort}/pairing/callback";
         return $"{ZallariaUrls.ConnectBridge}?state={_pendingState}&redirect_uri={Uri.EscapeDataString(redirect)}";
     }
 
