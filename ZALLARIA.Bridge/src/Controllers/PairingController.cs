@@ -73,9 +73,7 @@ public class PairingController : ControllerBase
     private static string SuccessPage(string? email)
     {
         string who = string.IsNullOrEmpty(email) ? "your account" : System.Net.WebUtility.HtmlEncode(email);
-        string logo = Logo;
-        string home = ZallariaUrls.Home;
-        string body = logo +
+        string body = Logo +
                       "<h1>ZALLARIA Bridge is now linked to __EMAIL__.</h1>" +
                       "<p>Open ZALLARIA to link your model to a project.</p>" +
                       "<a id='btn' class='btn' href='__HOME__'>Go to ZALLARIA (<span id='cd'>10</span>)</a>";
@@ -90,13 +88,12 @@ var t=setInterval(function(){n--;if(n<=0){clearInterval(t);window.location.href=
                         .Replace("__BODY__", body)
                         .Replace("__SCRIPT__", script)
                         .Replace("__EMAIL__", who)
-                        .Replace("__HOME__", home);
+                        .Replace("__HOME__", ZallariaUrls.Home);
     }
 
     private static string ErrorPage(string message)
     {
-        string logo = Logo;
-        string body = logo +
+        string body = Logo +
                       "<h1>Couldn't connect</h1>" +
                       "<p>__MESSAGE__</p>" +
                       "<p>Please return to the ZALLARIA Bridge window and try again.</p>";
