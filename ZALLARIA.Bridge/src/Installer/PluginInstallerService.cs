@@ -55,7 +55,6 @@ public static class PluginInstallerService
     /// <summary>Returns true if the ZALLARIA Revit addin is already in place.</summary>
     public static bool IsRevitPluginInstalled()
     {
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         string[] versions = { "2020", "2021", "2022", "2023", "2024", "2025", "2026", "2027" };
         foreach (var ver in versions)
         {
