@@ -31,9 +31,9 @@ namespace ZALLARIA.RevitPlugin.Operations
             // ResolveType runs only after the selection succeeds, so a selector error is reported
             // before any type lookup. When no type matches, the available names for the category
             // are returned so the caller can retry.
-            var targetType = Tier2.ResolveType(doc, category, target!);
+            var targetType = OperationHelpers.ResolveType(doc, category, target!);
             if (targetType == null)
-                return new { error = $"Could not find a type named '{target}'.", available_types = Tier2.AvailableTypeNames(doc, category), hint = "Pick from available_types (call revit_type_usage to see what's in use)." };
+                return new { error = $"Could not find a type named '{target}'.", available_types = OperationHelpers.AvailableTypeNames(doc, category), hint = "Pick from available_types (call revit_type_usage to see what's in use)." };
 
             var skipped = new List<object>();
             var sample = new List<object>();
@@ -335,7 +335,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             if (viewNames.Count == 0) return new { error = "Provide 'views' (names or ids) to place." };
             // Names that do not resolve are dropped without a skipped entry, so matched counts
             // only resolved views.
-            var views = viewNames.Select(v => Tier2.ResolveView(doc, v, false)).Where(v => v != null)
+            var views = viewNames.Select(v => OperationHelpers.ResolveView(doc, v, false)).Where(v => v != null)
                                   .Cast<View>().ToList();
 
             var skipped = new List<object>();

@@ -17,7 +17,7 @@ public class CreateDuctOperation : IRevitOperation
         bool commit = ParameterHelpers.GetBool(parameters, "commit", false);
 
         // A named level wins; with no name or no match, the lowest level by elevation is used.
-        Level? level = Tier2.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level"))
+        Level? level = OperationHelpers.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level"))
             ?? new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                 .OrderBy(l => l.Elevation).FirstOrDefault();
         if (level is null) return new { error = "No level available." };

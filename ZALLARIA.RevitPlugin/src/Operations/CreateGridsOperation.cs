@@ -67,7 +67,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             double heightInternal = Units.LengthToInternal(height > 0 ? height : 3000, "mm");
             bool structural = ParameterHelpers.GetBool(parameters, "structural", false);
 
-            var level = Tier2.ResolveLevel(doc, levelName);
+            var level = OperationHelpers.ResolveLevel(doc, levelName);
             if (level == null)
                 return new
                 {
@@ -81,7 +81,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 return new { error = "Provide 'segments' (each with start_x/start_y/end_x/end_y in mm)." };
             // An unmatched or empty type_name falls back to the first wall type the collector
             // returns.
-            WallType wallType = Tier2.ResolveType(doc, "Walls", typeName) as WallType
+            WallType wallType = OperationHelpers.ResolveType(doc, "Walls", typeName) as WallType
                 ?? new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().FirstOrDefault();
             if (wallType == null)
                 return new { error = "No wall type available in this project." };

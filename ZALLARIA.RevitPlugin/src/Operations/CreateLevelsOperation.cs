@@ -71,7 +71,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
         internal static Dictionary<string, object> Preview(string kind, List<object> items) => new()
         {
-            ["mode"] = Tier2.ModePreview,
+            ["mode"] = OperationHelpers.ModePreview,
             ["count"] = items.Count,
             [kind] = items,
             ["note"] = $"Preview only — would create {items.Count} {kind}. Re-call with commit:true.",
@@ -82,7 +82,7 @@ namespace ZALLARIA.RevitPlugin.Operations
         /// </summary>
         internal static Dictionary<string, object> Committed(string kind, List<object> items) => new()
         {
-            ["mode"] = Tier2.ModeCommitted,
+            ["mode"] = OperationHelpers.ModeCommitted,
             ["count"] = items.Count,
             ["created"] = items,
         };

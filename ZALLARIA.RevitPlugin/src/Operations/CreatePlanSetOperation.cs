@@ -40,14 +40,14 @@ namespace ZALLARIA.RevitPlugin.Operations
             // Level names that don't resolve are dropped without a report. Level order, explicit
             // or by elevation, drives sheet numbering.
             List<Level> levels = levelArg.Count > 0
-                ? levelArg.Select(n => Tier2.ResolveLevel(doc, n)).Where(l => l != null).ToList()
+                ? levelArg.Select(n => OperationHelpers.ResolveLevel(doc, n)).Where(l => l != null).ToList()
                 : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                     .OrderBy(l => l.Elevation).ToList();      // bottom-up — the sane default
 
             if (levels.Count == 0)
                 return new { error = "No levels resolved to build a plan set." };
 
-            ViewFamilyType vft = Tier2.ResolveViewFamilyType(doc, family, null);
+            ViewFamilyType vft = OperationHelpers.ResolveViewFamilyType(doc, family, null);
             if (vft == null)
                 return new { error = $"No view family type for {family}." };
 

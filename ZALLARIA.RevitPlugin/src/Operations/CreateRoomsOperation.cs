@@ -22,7 +22,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // mode = single: create one room at the given 'x'/'y' point.
             if (mode == "single")
             {
-                var lvl = Tier2.ResolveLevel(doc, levelName);
+                var lvl = OperationHelpers.ResolveLevel(doc, levelName);
                 if (lvl == null)
                     return new { error = "A valid 'level' is required for a single room." };
                 if (!commit)
@@ -58,7 +58,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // level, or on every level when none is named.
             var levels = string.IsNullOrEmpty(levelName)
                 ? new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().ToList()
-                : (new[] { Tier2.ResolveLevel(doc, levelName) }).Where(l => l != null).ToList();
+                : (new[] { OperationHelpers.ResolveLevel(doc, levelName) }).Where(l => l != null).ToList();
             // A named level that does not resolve gives an empty list and an error, never a
             // fallback to all levels.
             if (levels.Count == 0)
@@ -118,7 +118,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             string levelName = ParameterHelpers.GetString(parameters, "level");
             string typeName = ParameterHelpers.GetString(parameters, "type_name");
 
-            var level = Tier2.ResolveLevel(doc, levelName);
+            var level = OperationHelpers.ResolveLevel(doc, levelName);
             if (level == null)
                 return new { error = "A valid 'level' is required." };
             var pts = ParameterHelpers.GetFilters(parameters, "points");
@@ -126,7 +126,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // minimum for a closed outline.
             if (pts.Count < 3)
                 return new { error = "Provide at least 3 boundary 'points' (x/y in mm)." };
-            FloorType floorType = Tier2.ResolveType(doc, "Floors", typeName) as FloorType
+            FloorType floorType = OperationHelpers.ResolveType(doc, "Floors", typeName) as FloorType
                 ?? new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault();
             if (floorType == null)
                 return new { error = "No floor type available." };
@@ -213,13 +213,13 @@ namespace ZALLARIA.RevitPlugin.Operations
                                 case "rotate":
                                     // Each element turns about a vertical axis through its own
                                     // anchor, not a shared centre; mirror does the same.
-                                    var p = Tier2.AnchorPoint(e);
+                                    var p = OperationHelpers.AnchorPoint(e);
                                     var axis = Line.CreateBound(p, p + XYZ.BasisZ);
                                     ElementTransformUtils.RotateElement(doc, e.Id, axis, rad);
                                     affected++;
                                     break;
                                 case "mirror":
-                                    var o = Tier2.AnchorPoint(e);
+                                    var o = OperationHelpers.AnchorPoint(e);
                                     var normal = mirrorAxis == "y" ? XYZ.BasisY : XYZ.BasisX;
                                     var plane = Plane.CreateByNormalAndOrigin(normal, o);
                                     ElementTransformUtils.MirrorElement(doc, e.Id, plane);

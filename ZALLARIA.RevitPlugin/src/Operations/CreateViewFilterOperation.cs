@@ -122,7 +122,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                                     (byte)ParameterHelpers.GetInt(parameters, "b", 0));
                                 // Without a solid fill pattern, only the pattern and line colours
                                 // are set; surfaces get no fill.
-                                var fill = Tier2.FindSolidFill(doc);
+                                var fill = OperationHelpers.FindSolidFill(doc);
                                 ogs.SetSurfaceForegroundPatternColor(col);
                                 ogs.SetProjectionLineColor(col);
                                 if (fill != null) ogs.SetSurfaceForegroundPatternId(fill.Id);

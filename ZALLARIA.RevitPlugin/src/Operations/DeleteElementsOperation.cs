@@ -24,10 +24,10 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             // The size guard runs before the commit check, so an over-limit preview is refused
             // too. The test is strictly greater, so exactly 500 matches still pass.
-            if (matched.Count > Tier2.LargeOperationThreshold && !allowLarge)
+            if (matched.Count > OperationHelpers.LargeOperationThreshold && !allowLarge)
                 return new
                 {
-                    error = $"Refusing to delete {matched.Count} elements (over the {Tier2.LargeOperationThreshold} safety limit).",
+                    error = $"Refusing to delete {matched.Count} elements (over the {OperationHelpers.LargeOperationThreshold} safety limit).",
                     matched = matched.Count,
                     hint = "If this is intended, re-call with allow_large:true.",
                 };
@@ -65,7 +65,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             var result2 = new Dictionary<string, object>
             {
-                ["mode"] = commit ? Tier2.ModeCommitted : Tier2.ModePreview,
+                ["mode"] = commit ? OperationHelpers.ModeCommitted : OperationHelpers.ModePreview,
                 ["matched"] = matched.Count,
                 ["affected"] = commit ? deleted : matched.Count,
                 ["dependents_also_removed"] = cascaded,

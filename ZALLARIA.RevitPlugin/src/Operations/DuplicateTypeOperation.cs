@@ -22,13 +22,13 @@ public class DuplicateTypeOperation : IRevitOperation
         string? typeId = ParameterHelpers.GetString(parameters, "type_id");
         // type_id takes precedence. If it does not resolve to an ElementType, the name lookup
         // below is tried.
-        if (!string.IsNullOrEmpty(typeId)) source = doc.GetElement(Tier2.ParseId(typeId)) as ElementType;
+        if (!string.IsNullOrEmpty(typeId)) source = doc.GetElement(OperationHelpers.ParseId(typeId)) as ElementType;
         if (source == null)
         {
             string? typeName = ParameterHelpers.GetString(parameters, "type_name");
             string? category = ParameterHelpers.GetString(parameters, "category");
             // category is optional and only narrows the type_name lookup.
-            if (!string.IsNullOrEmpty(typeName)) source = Tier2.ResolveType(doc, category, typeName);
+            if (!string.IsNullOrEmpty(typeName)) source = OperationHelpers.ResolveType(doc, category, typeName);
         }
         if (source == null) return new { error = "Could not resolve the source type. Provide type_id, or category + type_name." };
 

@@ -62,7 +62,7 @@ public class ModifyElementsOperation : IRevitOperation
         // (X asc, then Y asc). Other mutations are order-independent, so they
         // keep Revit's internal element order.
         var ordered = mutation == "renumber"
-            ? matched.OrderBy(e => Tier2.AnchorPoint(e).X).ThenBy(e => Tier2.AnchorPoint(e).Y).ToList()
+            ? matched.OrderBy(e => OperationHelpers.AnchorPoint(e).X).ThenBy(e => OperationHelpers.AnchorPoint(e).Y).ToList()
             : matched;
         // The renumber settings are read for every mutation, but only renumber uses them.
         var seq = parameters.GetInt("start", 1);

@@ -68,7 +68,7 @@ public class OverrideGraphicsOperation : IRevitOperation
                 else
                 {
                     // color
-                    var solid = Tier2.FindSolidFill(doc);
+                    var solid = OperationHelpers.FindSolidFill(doc);
                     // Values outside 0–255 wrap when cast to byte in an unchecked context, for
                     // example 300 becomes 44.
                     var color = new Color((byte)r, (byte)g, (byte)b);

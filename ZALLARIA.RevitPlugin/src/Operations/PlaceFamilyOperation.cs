@@ -19,7 +19,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             string typeName = ParameterHelpers.GetString(parameters, "type_name");
             string levelName = ParameterHelpers.GetString(parameters, "level");
 
-            var symbol = Tier2.ResolveFamilySymbol(doc, family, typeName);
+            var symbol = OperationHelpers.ResolveFamilySymbol(doc, family, typeName);
             if (symbol == null)
                 return new
                 {
@@ -28,7 +28,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 };
             // The level is optional here. An unresolved name gives null, and instances are then
             // placed with the level-less overload.
-            var level = Tier2.ResolveLevel(doc, levelName);
+            var level = OperationHelpers.ResolveLevel(doc, levelName);
             var pts = ParameterHelpers.GetFilters(parameters, "points");
             // Without a 'points' list, the top-level x/y/z describe a single instance.
             if (pts.Count == 0 && parameters.ContainsKey("x"))

@@ -78,7 +78,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             var result = new Dictionary<string, object>
             {
-                ["mode"] = commit ? Tier2.ModeCommitted : Tier2.ModePreview,
+                ["mode"] = commit ? OperationHelpers.ModeCommitted : OperationHelpers.ModePreview,
                 ["available"] = true,
                 ["purgeable_count"] = unused.Count,
                 ["affected"] = commit ? purged : unused.Count,

@@ -28,7 +28,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             string viewName = ParameterHelpers.GetString(parameters, "view");
             // The 'as View3D' cast turns a resolved non-3D view into null, so it gets the same
             // error as a view that was not found.
-            if (!string.IsNullOrEmpty(viewName)) view = Tier2.ResolveView(doc, viewName, false) as View3D;
+            if (!string.IsNullOrEmpty(viewName)) view = OperationHelpers.ResolveView(doc, viewName, false) as View3D;
             else view = doc.ActiveView as View3D;
             if (view == null) return new { error = "A 3D view is required (make a 3D view active, or pass 'view')." };
 
@@ -55,7 +55,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             string levelName = ParameterHelpers.GetString(parameters, "level");
             if (!string.IsNullOrEmpty(levelName))
             {
-                Level level = Tier2.ResolveLevel(doc, levelName);
+                Level level = OperationHelpers.ResolveLevel(doc, levelName);
                 if (level == null) return new { error = $"Level '{levelName}' not found." };
                 // Focus around the requested level: span from its elevation to the next level's.
                 List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();

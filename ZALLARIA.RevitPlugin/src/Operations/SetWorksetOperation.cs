@@ -108,7 +108,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             var result = new Dictionary<string, object>
             {
-                ["mode"] = commit ? Tier2.ModeCommitted : Tier2.ModePreview,
+                ["mode"] = commit ? OperationHelpers.ModeCommitted : OperationHelpers.ModePreview,
                 ["workset"] = target.Name,
                 ["matched"] = matched.Count,
                 ["affected"] = commit ? affected : toMove.Count,

@@ -82,7 +82,7 @@ public class TagElementsOperation : IRevitOperation
                     }
                     else
                     {
-                        var anchor = Tier2.AnchorPoint(el);
+                        var anchor = OperationHelpers.AnchorPoint(el);
                         IndependentTag.Create(doc, view.Id, new Reference(el),
                             addLeader, TagMode.TM_ADDBY_CATEGORY,
                             TagOrientation.Horizontal, anchor);

@@ -21,11 +21,11 @@ namespace ZALLARIA.RevitPlugin.Operations
             // case-insensitive.
             var position = (ParameterHelpers.GetString(parameters, "position", "midpoint") ?? "midpoint").ToLowerInvariant();
 
-            var symbol = Tier2.ResolveFamilySymbol(doc, family, type);
+            var symbol = OperationHelpers.ResolveFamilySymbol(doc, family, type);
             // The family type is checked before the host, so a missing type is reported even when
             // host_id is also bad.
             if (symbol == null) return new { error = $"Family type '{family} : {type}' not found.", hint = "Call revit_get_available_family_types to see loaded hosted families." };
-            var hostEl = doc.GetElement(Tier2.ParseId(host));
+            var hostEl = doc.GetElement(OperationHelpers.ParseId(host));
             if (hostEl == null) return new { error = "A valid 'host_id' (e.g. a wall) is required to place a hosted family." };
 
             Revit.XYZ pt; Revit.LocationCurve lc;
@@ -41,7 +41,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             // The level is optional; when it does not resolve, the overload without a level is
             // used.
-            var level = Tier2.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
+            var level = OperationHelpers.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
 
             // Preview returns before any transaction starts, so the model is never touched.
             if (!commit)
@@ -72,7 +72,7 @@ namespace ZALLARIA.RevitPlugin.Operations
         {
             var doc = app.ActiveUIDocument.Document;
             var commit = ParameterHelpers.GetBool(parameters, "commit", false);
-            var level = Tier2.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
+            var level = OperationHelpers.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
             if (level == null) return new { error = "A valid 'level' is required." };
             var pts = ParameterHelpers.GetFilters(parameters, "points");
             // Fewer than three points cannot enclose an area. Only x/y are read from each point.
@@ -80,7 +80,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             // A type that is unmatched or of another class becomes null through "as". The first
             // ceiling type in collector order is then used instead.
-            var type = Tier2.ResolveType(doc, "Ceilings", ParameterHelpers.GetString(parameters, "type_name", null)) as Revit.CeilingType
+            var type = OperationHelpers.ResolveType(doc, "Ceilings", ParameterHelpers.GetString(parameters, "type_name", null)) as Revit.CeilingType
                        ?? new Revit.FilteredElementCollector(doc).OfClass(typeof(Revit.CeilingType)).Cast<Revit.CeilingType>().FirstOrDefault();
             if (type == null) return new { error = "No ceiling type available." };
             if (!commit)
@@ -107,12 +107,12 @@ namespace ZALLARIA.RevitPlugin.Operations
         {
             var doc = app.ActiveUIDocument.Document;
             var commit = ParameterHelpers.GetBool(parameters, "commit", false);
-            var level = Tier2.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
+            var level = OperationHelpers.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null));
             if (level == null) return new { error = "A valid 'level' is required." };
             var pts = ParameterHelpers.GetFilters(parameters, "points");
             if (pts.Count < 3) return new { error = "Provide at least 3 boundary 'points' (x/y in mm)." };
 
-            var type = Tier2.ResolveType(doc, "Roofs", ParameterHelpers.GetString(parameters, "type_name", null)) as Revit.RoofType
+            var type = OperationHelpers.ResolveType(doc, "Roofs", ParameterHelpers.GetString(parameters, "type_name", null)) as Revit.RoofType
                        ?? new Revit.FilteredElementCollector(doc).OfClass(typeof(Revit.RoofType)).Cast<Revit.RoofType>().FirstOrDefault();
             if (type == null) return new { error = "No roof type available." };
             if (!commit)
@@ -144,7 +144,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             var doc = app.ActiveUIDocument.Document;
             var commit = ParameterHelpers.GetBool(parameters, "commit", false);
             // Without a resolvable level, the lowest level by elevation is used.
-            var level = Tier2.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null)) ?? new Revit.FilteredElementCollector(doc).OfClass(typeof(Revit.Level)).Cast<Revit.Level>().OrderBy(l => l.Elevation).FirstOrDefault();
+            var level = OperationHelpers.ResolveLevel(doc, ParameterHelpers.GetString(parameters, "level", null)) ?? new Revit.FilteredElementCollector(doc).OfClass(typeof(Revit.Level)).Cast<Revit.Level>().OrderBy(l => l.Elevation).FirstOrDefault();
             if (level == null) return new { error = "No level available." };
 
             var sysType = ResolveSystemType(doc, ParameterHelpers.GetString(parameters, "system_type", null));

@@ -27,7 +27,7 @@ public class CreateViewOperation : IRevitOperation
         };
         if (family == ViewFamily.Invalid) return new { Error = $"Unsupported view_type '{viewType}'. Supported: FloorPlan, CeilingPlan, ThreeD, Drafting, Section." };
 
-        var vft = Tier2.ResolveViewFamilyType(doc, family);
+        var vft = OperationHelpers.ResolveViewFamilyType(doc, family);
         if (vft == null) return new { Error = $"No view family type available for {family}." };
 
         Level? level = null;
@@ -35,7 +35,7 @@ public class CreateViewOperation : IRevitOperation
         // relies on this check for level!.
         if (family == ViewFamily.FloorPlan || family == ViewFamily.CeilingPlan)
         {
-            level = Tier2.ResolveLevel(doc, levelName);
+            level = OperationHelpers.ResolveLevel(doc, levelName);
             if (level == null) return new { Error = "A 'level' is required to create a plan view.", Hint = "Call revit_get_levels for exact names." };
         }
 
@@ -158,7 +158,7 @@ public class DuplicateViewsOperation : IRevitOperation
 
         var names = ParameterHelpers.GetStringList(parameters, "views");
         // Unresolved names are dropped silently; a view listed twice is duplicated twice.
-        var views = names.Select(v => Tier2.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList();
+        var views = names.Select(v => OperationHelpers.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList();
         if (views.Count == 0) return new { Error = "Provide 'views' (names or ids) to duplicate." };
 
         var created = new List<object>();
@@ -257,7 +257,7 @@ public class ApplyViewTemplateOperation : IRevitOperation
         // Explicit 'views' take precedence over 'view_type'. Unresolved names are dropped, and if
         // none resolve the list is empty with no fallback to the filter.
         if (names.Count > 0)
-            return names.Select(v => Tier2.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList()!;
+            return names.Select(v => OperationHelpers.ResolveView(doc, v, allowTemplates: false)).Where(v => v != null).ToList()!;
 
         string? viewType = ParameterHelpers.GetString(parameters, "view_type");
         var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).ToList();

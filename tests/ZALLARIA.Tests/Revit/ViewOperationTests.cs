@@ -94,7 +94,7 @@ public class ViewOperationTests
         var color = Run("color_elements", new { category = "Walls", level = "Level 1", r = 0, g = 128, b = 255, commit = true });
         Assert.Equal((4, 4, "rgb(0,128,255)", "Level 1"), ((int)color["matched"], (int)color["affected"], (string)color["color"], (string)color["view"]));
         Assert.All(walls.Take(4), id => Assert.Equal((0, 128, 255), (Ogs(id).SurfFg.Red, Ogs(id).SurfFg.Green, Ogs(id).ProjLine.Blue)));
-        Assert.Equal(Tier2.FindSolidFill(m.Doc).Id, Ogs(walls[0]).SurfFgPattern);
+        Assert.Equal(OperationHelpers.FindSolidFill(m.Doc).Id, Ogs(walls[0]).SurfFgPattern);
 
         var desk = Shown("Furniture").Single();
         var half = Run("override_graphics", new { element_ids = new[] { desk }, action = "halftone", commit = true });

@@ -25,7 +25,7 @@ public class ViewRuleTests
         Run("create_view", new { view_type = "drafting", name = "42", commit = true });
         if (key.StartsWith("#")) key = level2Id;
 
-        Assert.Equal(expected, Tier2.ResolveView(m.Doc, key, templates)?.Name);
+        Assert.Equal(expected, OperationHelpers.ResolveView(m.Doc, key, templates)?.Name);
     }
 
     [Theory]
@@ -35,7 +35,7 @@ public class ViewRuleTests
     public void Levels_resolve_by_whole_name_ignoring_case(string name, string expected)
     {
         var m = new RevitModel();
-        Assert.Equal(expected, Tier2.ResolveLevel(m.Doc, name)?.Name);
+        Assert.Equal(expected, OperationHelpers.ResolveLevel(m.Doc, name)?.Name);
     }
 
     [Theory]

@@ -3,13 +3,13 @@ using Autodesk.Revit.DB;
 namespace ZALLARIA.RevitPlugin.Operations
 {
     /// <summary>
-    /// Shared constants and lookup helpers for the Tier-2 operations.
+    /// Shared constants and lookup helpers for the operations.
     ///
     /// Every tool follows the same contract:
     ///   • default is a read-only preview (commit: false)
     ///   • commit: true runs the real transaction
     /// </summary>
-    public static class Tier2
+    public static class OperationHelpers
     {
         /// <summary>
         /// Deletion refuses more matched elements than this unless allow_large is true. A batch of
