@@ -26,11 +26,11 @@ public class CreateDuctOperation : IRevitOperation
         // model. Null means the model has none.
         MechanicalSystemType? sysType = ResolveSystemType(doc, ParameterHelpers.GetString(parameters, "system_type"));
         if (sysType is null) return new { error = "No mechanical system type found — is this an MEP/HVAC model?" };
-        DuctType? ductType = Tier6Geom.ResolveByName<DuctType>(doc, ParameterHelpers.GetString(parameters, "type_name"));
+        DuctType? ductType = BuilderHelpers.ResolveByName<DuctType>(doc, ParameterHelpers.GetString(parameters, "type_name"));
         if (ductType is null) return new { error = "No duct type available." };
 
-        XYZ? start = Tier6Geom.Pt(parameters, "start");
-        XYZ? end = Tier6Geom.Pt(parameters, "end");
+        XYZ? start = BuilderHelpers.Pt(parameters, "start");
+        XYZ? end = BuilderHelpers.Pt(parameters, "end");
         if (start is null || end is null) return new { error = "Provide 'start' and 'end' points {x,y,z} in mm." };
         double diameter = ParameterHelpers.GetDouble(parameters, "diameter_mm");
 
@@ -66,8 +66,8 @@ public class CreateDuctOperation : IRevitOperation
     }
 }
 
-/// <summary>Shared geometry/type/unit helpers for the Tier-6 builders.</summary>
-internal static class Tier6Geom
+/// <summary>Shared geometry/type/unit helpers for the element builders.</summary>
+internal static class BuilderHelpers
 {
     /// <summary>
     /// Closes the loop by wrapping the last point back to the first. Three points give three lines,

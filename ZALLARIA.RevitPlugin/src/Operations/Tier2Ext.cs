@@ -88,7 +88,7 @@ namespace ZALLARIA.RevitPlugin.Operations
 
             // Preview only counts points. The boundary geometry is first built here, so geometry
             // errors show up only on commit.
-            var loop = Tier6Geom.BuildLoop(pts, level.Elevation);
+            var loop = BuilderHelpers.BuildLoop(pts, level.Elevation);
             Revit.Element el;
             using (var t = new Revit.Transaction(doc, "ZALLARIA: create ceiling"))
             {
@@ -121,7 +121,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // NewFootPrintRoof takes a CurveArray rather than a CurveLoop, so the loop's curves
             // are copied in order.
             var ca = new Revit.CurveArray();
-            foreach (var c in Tier6Geom.BuildLoop(pts, level.Elevation)) ca.Append(c);
+            foreach (var c in BuilderHelpers.BuildLoop(pts, level.Elevation)) ca.Append(c);
             Revit.Element el;
             using (var t = new Revit.Transaction(doc, "ZALLARIA: create roof"))
             {
@@ -150,10 +150,10 @@ namespace ZALLARIA.RevitPlugin.Operations
             var sysType = ResolveSystemType(doc, ParameterHelpers.GetString(parameters, "system_type", null));
             // A model with no piping system types cannot host pipes.
             if (sysType == null) return new { error = "No piping system type found — is this an MEP/plumbing model?" };
-            var pipeType = Tier6Geom.ResolveByName<Revit.Plumbing.PipeType>(doc, ParameterHelpers.GetString(parameters, "type_name", null));
+            var pipeType = BuilderHelpers.ResolveByName<Revit.Plumbing.PipeType>(doc, ParameterHelpers.GetString(parameters, "type_name", null));
             if (pipeType == null) return new { error = "No pipe type available." };
 
-            var a = Tier6Geom.Pt(parameters, "start"); var b = Tier6Geom.Pt(parameters, "end");
+            var a = BuilderHelpers.Pt(parameters, "start"); var b = BuilderHelpers.Pt(parameters, "end");
             if (a == null || b == null) return new { error = "Provide 'start' and 'end' points {x,y,z} in mm." };
             // Zero or negative keeps the pipe type's default size. For example, 50 mm becomes
             // about 0.164 ft internally.
