@@ -8,7 +8,7 @@ namespace ZALLARIA.RevitPlugin.Operations
     // Entries that hand their request to an existing operation
     // ---------------------------------------------------------------------
 
-    internal static class GapFill
+    internal static class ParameterCopy
     {
         /// <summary>A copy of the caller's parameters with one key set; the caller's dictionary is left as sent.</summary>
         internal static Dictionary<string, object> With(Dictionary<string, object> p, string key, object value)
@@ -23,21 +23,21 @@ namespace ZALLARIA.RevitPlugin.Operations
     public class TagAllWallsOperation : IRevitOperation
     {
         public object Execute(UIApplication app, Dictionary<string, object> parameters)
-            => new TagElementsOperation().Execute(app, GapFill.With(parameters, "category", "Walls"));
+            => new TagElementsOperation().Execute(app, ParameterCopy.With(parameters, "category", "Walls"));
     }
 
     /// <summary>tag_elements with the category fixed to Rooms.</summary>
     public class TagAllRoomsOperation : IRevitOperation
     {
         public object Execute(UIApplication app, Dictionary<string, object> parameters)
-            => new TagElementsOperation().Execute(app, GapFill.With(parameters, "category", "Rooms"));
+            => new TagElementsOperation().Execute(app, ParameterCopy.With(parameters, "category", "Rooms"));
     }
 
     /// <summary>purge_unused's read-only preview: commit is always false.</summary>
     public class EstimatePurgeOperation : IRevitOperation
     {
         public object Execute(UIApplication app, Dictionary<string, object> parameters)
-            => new PurgeUnusedOperation().Execute(app, GapFill.With(parameters, "commit", false));
+            => new PurgeUnusedOperation().Execute(app, ParameterCopy.With(parameters, "commit", false));
     }
 
     /// <summary>
@@ -55,13 +55,13 @@ namespace ZALLARIA.RevitPlugin.Operations
             switch (op)
             {
                 case "select":
-                    return new ShowElementsOperation().Execute(app, GapFill.With(parameters, "action", "select"));
+                    return new ShowElementsOperation().Execute(app, ParameterCopy.With(parameters, "action", "select"));
                 case "isolate":
                 case "hide":
                 case "reset":
-                    return new IsolateElementsOperation().Execute(app, GapFill.With(parameters, "mode", op));
+                    return new IsolateElementsOperation().Execute(app, ParameterCopy.With(parameters, "mode", op));
                 case "color":
-                    return new OverrideGraphicsOperation().Execute(app, GapFill.With(parameters, "action", "color"));
+                    return new OverrideGraphicsOperation().Execute(app, ParameterCopy.With(parameters, "action", "color"));
                 case "delete":
                     return new DeleteElementsOperation().Execute(app, parameters);
                 default:
