@@ -355,7 +355,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             return new Dictionary<string, object>();
         }
 
-        // True when an op's result signals failure: an "error" (Tier5Views: "Error"), or the element
+        // True when an op's result signals failure: an "error" (ViewOperations: "Error"), or the element
         // selector's category error, returned as is, whose text stands under "message" beside "recovery".
         private static bool HasError(object res) => ErrorOf(res) != null;
 
