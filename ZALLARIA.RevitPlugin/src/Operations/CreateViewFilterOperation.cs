@@ -5,7 +5,7 @@ using ZALLARIA.Shared.Helpers;
 namespace ZALLARIA.RevitPlugin.Operations
 {
     /// <summary>
-    /// LLM2a: creates a persistent parameter ViewFilter — geometry selected by its semantic
+    /// Creates a persistent parameter ViewFilter — geometry selected by its semantic
     /// properties (fire_rating, a warning code like W_WINDOW_OVERSIZED, phase, category) — and
     /// applies it to the active view with an override (colour / halftone / hide). This is how
     /// "render windows bigger than 3 m² red" or "colour the walls of each phase" becomes a

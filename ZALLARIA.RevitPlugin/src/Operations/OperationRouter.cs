@@ -36,7 +36,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             {"get_material_quantities", new GetMaterialQuantitiesOperation()},
             {"analyze_model_statistics", new AnalyzeModelStatisticsOperation()},
 
-            // Gap-fill reads
+            // More read operations
             {"query_elements", new QueryElementsOperation()},
             {"list_categories", new ListCategoriesOperation()},
             {"summarize_warnings", new SummarizeWarningsOperation()},
@@ -72,7 +72,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             {"send_code_to_revit", new SendCodeToRevitOperation()},
             {"get_clashes", new GetClashesOperation()},
 
-            // Gap-fill writes
+            // More write operations
             {"modify_elements", new ModifyElementsOperation()},
             {"transform_elements", new TransformElementsOperation()},
             {"change_type", new ChangeTypeOperation()},
