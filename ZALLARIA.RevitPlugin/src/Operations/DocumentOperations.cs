@@ -114,7 +114,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 .Cast<Room>().ToList();
 
             var issues = new List<object>();
-            int placed = 0, unplaced = 0, unbounded = 0, missingNumber = 0, missingArea = 0;
+            int placed = 0, unplaced = 0, unbounded = 0, missingName = 0, missingNumber = 0;
             var byDeptArea = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             var byDeptCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var levelCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -140,8 +140,8 @@ namespace ZALLARIA.RevitPlugin.Operations
 
                 // This counter tracks empty names and is reported as missing_name. The next
                 // counter tracks empty numbers and is reported as missing_number.
-                if (string.IsNullOrEmpty(name)) missingNumber++;
-                if (string.IsNullOrEmpty(number)) missingArea++;
+                if (string.IsNullOrEmpty(name)) missingName++;
+                if (string.IsNullOrEmpty(number)) missingNumber++;
 
                 // only placed, real rooms contribute to area / count rollups
                 if (state == "placed")
@@ -189,8 +189,8 @@ namespace ZALLARIA.RevitPlugin.Operations
                     placed,
                     unplaced,
                     unbounded,
-                    missing_name = missingNumber,
-                    missing_number = missingArea
+                    missing_name = missingName,
+                    missing_number = missingNumber
                 },
                 by_department = byDepartment,
                 by_level = levelCount,
