@@ -164,16 +164,16 @@ namespace ZALLARIA.RevitPlugin.Operations
                             System.Globalization.CultureInfo.InvariantCulture, out double d)) return null;
                     // The number is taken in the caller's unit and converted to internal units
                     // before comparing.
-                    double int2 = rp.ToInternal(d, unit);
+                    double internalValue = rp.ToInternal(d, unit);
                     // The tolerance applies in internal units, so two values within 0.000001 of
                     // each other count as equal.
                     const double eps = 1e-6;
                     switch (op)
                     {
-                        case "equals": return ParameterFilterRuleFactory.CreateEqualsRule(pid, int2, eps);
-                        case "not_equals": return ParameterFilterRuleFactory.CreateNotEqualsRule(pid, int2, eps);
-                        case "greater": return ParameterFilterRuleFactory.CreateGreaterRule(pid, int2, eps);
-                        case "less": return ParameterFilterRuleFactory.CreateLessRule(pid, int2, eps);
+                        case "equals": return ParameterFilterRuleFactory.CreateEqualsRule(pid, internalValue, eps);
+                        case "not_equals": return ParameterFilterRuleFactory.CreateNotEqualsRule(pid, internalValue, eps);
+                        case "greater": return ParameterFilterRuleFactory.CreateGreaterRule(pid, internalValue, eps);
+                        case "less": return ParameterFilterRuleFactory.CreateLessRule(pid, internalValue, eps);
                         default: return null;
                     }
                 }

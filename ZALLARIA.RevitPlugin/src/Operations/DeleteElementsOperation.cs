@@ -50,7 +50,7 @@ namespace ZALLARIA.RevitPlugin.Operations
                 using var t = new Transaction(doc, "ZALLARIA: delete elements");
                 t.Start();
                 var ids = matched.Select(e => e.Id).ToList();
-                var result = doc.Delete(ids);
+                var removedIds = doc.Delete(ids);
                 // This counts only the requested ids. For example, 10 requested and 14 returned by
                 // Delete gives deleted 10 and cascaded 4.
                 deleted = ids.Count;
@@ -58,12 +58,12 @@ namespace ZALLARIA.RevitPlugin.Operations
                 // Delete() cascades to hosted/dependent elements. Report how many
                 // went beyond what we asked so the model owner can see the real
                 // blast radius instead of just "you deleted N".
-                cascaded = Math.Max(0, result.Count - ids.Count);
+                cascaded = Math.Max(0, removedIds.Count - ids.Count);
 
                 t.Commit();
             }
 
-            var result2 = new Dictionary<string, object>
+            var result = new Dictionary<string, object>
             {
                 ["mode"] = commit ? OperationHelpers.ModeCommitted : OperationHelpers.ModePreview,
                 ["matched"] = matched.Count,
@@ -71,12 +71,12 @@ namespace ZALLARIA.RevitPlugin.Operations
                 ["dependents_also_removed"] = cascaded,
                 ["sample"] = sample,
             };
-            if (diagnostics != null) result2["diagnostics"] = diagnostics;
+            if (diagnostics != null) result["diagnostics"] = diagnostics;
             // The note appears only in preview mode. Committed results carry no hint.
             if (!commit)
-                result2["note"] = $"Preview only — {matched.Count} element(s) would be deleted. Re-call with commit:true.";
+                result["note"] = $"Preview only — {matched.Count} element(s) would be deleted. Re-call with commit:true.";
 
-            return result2;
+            return result;
         }
     }
 }
