@@ -20,7 +20,7 @@ public class CreateScheduleOperation : IRevitOperation
         string? sortBy = ShParam.GetString(parameters, "sort_by");
 
         var bic = CategoryMapper.Map(categoryHint);
-        if ((long)bic == -1) return new { error = $"Could not resolve category '{categoryHint}'.", known_examples = CategoryMapper.KnownNames().ToList() };
+        if (bic == BuiltInCategory.INVALID) return new { error = $"Could not resolve category '{categoryHint}'.", known_examples = CategoryMapper.KnownNames().ToList() };
         Category? cat = Category.GetCategory(doc, bic);
         if (cat == null) return new { error = $"Category '{categoryHint}' is not available in this document." };
 
