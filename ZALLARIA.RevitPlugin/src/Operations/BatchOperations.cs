@@ -336,7 +336,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // Names that do not resolve are dropped without a skipped entry, so matched counts
             // only resolved views.
             var views = viewNames.Select(v => OperationHelpers.ResolveView(doc, v, false)).Where(v => v != null)
-                                  .Cast<View>().ToList();
+                                  .ToList();
 
             var skipped = new List<object>();
             var placed = new List<object>();

@@ -32,7 +32,7 @@ public class ExportOperation : IRevitOperation
         if (viewScoped)
         {
             if (viewIds.Count > 0)
-                views = viewIds.Select(r => OperationHelpers.ResolveView(doc, r)).Where(v => v != null).Cast<View>().ToList()!;
+                views = viewIds.Select(r => OperationHelpers.ResolveView(doc, r)).Where(v => v != null).ToList()!;
             else
                 views = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                     .Where(v => !v.IsTemplate).Cast<View>().ToList();
