@@ -14,8 +14,7 @@ namespace ZALLARIA.RevitPlugin.Operations
             // A level value that is not a string yields null and disables the filter.
             var levelFilter = parameters.ContainsKey("level") ? parameters["level"] as string : null;
 
-            var collector = new FilteredElementCollector(doc).WhereElementIsNotElementType();
-            IEnumerable<Element> candidates = collector;
+            IEnumerable<Element> candidates = new FilteredElementCollector(doc).WhereElementIsNotElementType();
             
             // Apply level filter if specified
             if (!string.IsNullOrEmpty(levelFilter))

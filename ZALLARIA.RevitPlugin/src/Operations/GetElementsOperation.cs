@@ -127,8 +127,7 @@ public class GetElementsOperation : IRevitOperation
         }
         if (param.StorageType == StorageType.ElementId)
         {
-            var id = param.AsElementId();
-            return RevitCompat.IdStr(id);
+            return RevitCompat.IdStr(param.AsElementId());
         }
         return "";
     }
