@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ShParam = ZALLARIA.Shared.Helpers.ParameterHelpers;
+using ZALLARIA.Shared.Helpers;
 
 namespace ZALLARIA.RevitPlugin.Operations;
 

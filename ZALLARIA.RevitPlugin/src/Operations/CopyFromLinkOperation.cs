@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ShParam = ZALLARIA.Shared.Helpers.ParameterHelpers;
+using ZALLARIA.Shared.Helpers;
 
 namespace ZALLARIA.RevitPlugin.Operations;
 
@@ -13,12 +13,12 @@ public class CopyFromLinkOperation : IRevitOperation
     public object Execute(UIApplication app, Dictionary<string, object> parameters)
     {
         var doc = app.ActiveUIDocument.Document;
-        bool commit = ShParam.GetBool(parameters, "commit");
+        bool commit = ParameterHelpers.GetBool(parameters, "commit");
         // max_results only trims the returned sample or id list. It never limits how many elements
         // are copied.
-        int maxResults = ShParam.GetInt(parameters, "max_results", 500);
+        int maxResults = ParameterHelpers.GetInt(parameters, "max_results", 500);
         const int safetyLimit = 500;
-        var textHint = ShParam.GetString(parameters, "link");
+        var textHint = ParameterHelpers.GetString(parameters, "link");
         var link = LinkUtil.Resolve(doc, textHint);
         if (link == null) return new { error = "No Revit link found.", available_links = LinkUtil.LoadedLinkNames(doc) };
         var linkDoc = link.GetLinkDocument();
@@ -30,7 +30,7 @@ public class CopyFromLinkOperation : IRevitOperation
         if (linkIds.Count == 0) return new { error = "No elements selected in the link to copy." };
         // This check runs before the preview branch, so a selection over the limit is refused even
         // in preview unless allow_large is true.
-        if (linkIds.Count > safetyLimit && !ShParam.GetBool(parameters, "allow_large"))
+        if (linkIds.Count > safetyLimit && !ParameterHelpers.GetBool(parameters, "allow_large"))
             return new { error = $"Refusing to copy {linkIds.Count} elements (over the {safetyLimit} safety limit). Pass allow_large:true.", matched = linkIds.Count };
 
         // Preview opens no transaction, so the host model is left unchanged.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ShParam = ZALLARIA.Shared.Helpers.ParameterHelpers;
+using ZALLARIA.Shared.Helpers;
 
 namespace ZALLARIA.RevitPlugin.Operations;
 
@@ -13,27 +13,27 @@ public class CreateScheduleOperation : IRevitOperation
     public object Execute(UIApplication app, Dictionary<string, object> parameters)
     {
         var doc = app.ActiveUIDocument.Document;
-        bool commit = ShParam.GetBool(parameters, "commit");
-        string? categoryHint = ShParam.GetString(parameters, "category");
-        string? name = ShParam.GetString(parameters, "name");
-        var fields = ShParam.GetStringList(parameters, "fields");
-        string? sortBy = ShParam.GetString(parameters, "sort_by");
+        bool commit = ParameterHelpers.GetBool(parameters, "commit");
+        string? categoryHint = ParameterHelpers.GetString(parameters, "category");
+        string? name = ParameterHelpers.GetString(parameters, "name");
+        var fields = ParameterHelpers.GetStringList(parameters, "fields");
+        string? sortBy = ParameterHelpers.GetString(parameters, "sort_by");
 
         var bic = CategoryMapper.Map(categoryHint);
         if (bic == BuiltInCategory.INVALID) return new { error = $"Could not resolve category '{categoryHint}'.", known_examples = CategoryMapper.KnownNames().ToList() };
         Category? cat = Category.GetCategory(doc, bic);
         if (cat == null) return new { error = $"Category '{categoryHint}' is not available in this document." };
 
-        var filters = ShParam.GetFilters(parameters, "filter");
+        var filters = ParameterHelpers.GetFilters(parameters, "filter");
         // Only the first filter entry is used and any further entries are ignored. A missing op
         // defaults to "equals".
         var filter = filters.FirstOrDefault();
         string? filterField = null, filterOp = null, filterValue = null;
         if (filter != null)
         {
-            filterField = ShParam.GetString(filter, "field");
-            filterOp = (ShParam.GetString(filter, "op", "equals") ?? "equals").ToLowerInvariant();
-            filterValue = ShParam.GetString(filter, "value");
+            filterField = ParameterHelpers.GetString(filter, "field");
+            filterOp = (ParameterHelpers.GetString(filter, "op", "equals") ?? "equals").ToLowerInvariant();
+            filterValue = ParameterHelpers.GetString(filter, "value");
         }
 
         // The transaction is opened even for a preview, because the schedule must exist before its
